@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Brivatia {
+    public class SedimentMeshBaker : MonoBehaviour {
+        public SedimentMeshRenderer sedimentMeshRenderer;
+        public Material material;
+        public bool separateMeshes;
+    }
+}
