@@ -150,6 +150,7 @@ namespace Brivatia
 
         public enum SnapshotType
         {
+            None,
             Default,
             PostInteraction
         }

@@ -219,6 +219,92 @@ namespace Brivatia
         }
         #endregion
 
+        #region Update state
+
+        public event Action<SedimentChunk> fillChanged;
+
+        public bool hasChanged { get; private set; }
+        public bool hasSomeMelting { get; private set; }
+        bool updateRequired;
+        bool resetRequested;
+
+        bool evalCanRegrow => canRegrow && !unmeltable;
+
+        public NativeList<FillChangeInfo> fillChangesList => fillChanges;
+        public NativeList<StateChangeInfo> stateChangesList => stateChanges;
+
+        int maxRaycastCount => nodeCount * MaxPendingSpotlightsPerFrame;
+
+        // Spotlights cast now are used by the next update; the other list holds the ones being used
+        NativeList<SedimentCastSpotlightInfo> currentPendingSpotlightList => pendingSpotlightsListDoubleBuffer[pendingSpotlightsListIndex];
+
+        void SetupUpdateNativeContainers()
+        {
+            using var _ = s_SetupUpdateNativeContainersPerfMarker.Auto();
+
+            fillChanges = new NativeList<FillChangeInfo>(nodeCount, Allocator.Persistent);
+            stateChanges = new NativeList<StateChangeInfo>(nodeCount, Allocator.Persistent);
+
+            for (int i = 0; i < pendingSpotlightsListDoubleBuffer.Length; i++)
+            {
+                pendingSpotlightsListDoubleBuffer[i] = new NativeList<SedimentCastSpotlightInfo>(MaxPendingSpotlightsPerFrame, Allocator.Persistent);
+            }
+            freezeSpotlightsDoubleBuffer = new NativeListDoubleBuffer<SedimentCastSpotlightInfo>(MaxPendingSpotlightsPerFrame, Allocator.Persistent);
+
+            raycastCommands = new NativeArray<RaycastCommand>(maxRaycastCount, Allocator.Persistent);
+            raycastResults = new NativeArray<RaycastHit>(maxRaycastCount, Allocator.Persistent);
+        }
+
+        void TearDownUpdateNativeContainers()
+        {
+            if (fillChanges.IsCreated)
+            {
+                fillChanges.Dispose();
+            }
+            if (stateChanges.IsCreated)
+            {
+                stateChanges.Dispose();
+            }
+            for (int i = 0; i < pendingSpotlightsListDoubleBuffer.Length; i++)
+            {
+                if (pendingSpotlightsListDoubleBuffer[i].IsCreated)
+                {
+                    pendingSpotlightsListDoubleBuffer[i].Dispose();
+                }
+            }
+            freezeSpotlightsDoubleBuffer?.Dispose();
+            freezeSpotlightsDoubleBuffer = null;
+            if (raycastCommands.IsCreated)
+            {
+                raycastCommands.Dispose();
+            }
+            if (raycastResults.IsCreated)
+            {
+                raycastResults.Dispose();
+            }
+        }
+
+        void ResizeUpdateNativeContainers()
+        {
+            if (raycastCommands.IsCreated && raycastCommands.Length != maxRaycastCount)
+            {
+                TearDownUpdateNativeContainers();
+                SetupUpdateNativeContainers();
+            }
+        }
+
+        public void CastMeltSpotlight(float3 lightOrigin, float3 lightDirection, float maxDistance, float spotAngle, bool disableGlow = false)
+        {
+            currentPendingSpotlightList.Add(SedimentCastSpotlightUtil.LocalSpaceSpotlightInfo(transform, lightOrigin, lightDirection, maxDistance, spotAngle, disableGlow));
+        }
+
+        public void CastFreezeSpotlight(float3 lightOrigin, float3 lightDirection, float maxDistance, float spotAngle)
+        {
+            freezeSpotlightsDoubleBuffer.backBuffer.Add(SedimentCastSpotlightUtil.LocalSpaceSpotlightInfo(transform, lightOrigin, lightDirection, maxDistance, spotAngle));
+        }
+
+        #endregion
+
         #region Melting and regrowth
 
         public void UndoMelting()

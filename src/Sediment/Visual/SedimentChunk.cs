@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using Unity.Burst;
+using Unity.Burst.Intrinsics;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs;
@@ -499,6 +500,178 @@ namespace Brivatia
             meshParentIndiciesBuffer = null;
             meshDepthsBuffer?.Dispose();
             meshDepthsBuffer = null;
+        }
+
+        #endregion
+        #region Visuals selection, update and drawing
+
+        static SedimentChunkMeshData s_DefaultMeshData;
+
+        private void SelectRendererResources()
+        {
+            if (s_DefaultMeshData == null)
+            {
+                s_DefaultMeshData = Resources.Load<SedimentChunkMeshData>("SedimentChunkMeshData");
+            }
+
+            selectedInstanceMeshData = overrideMeshData != null ? overrideMeshData : s_DefaultMeshData;
+            selectedInstanceMaterial = overrideMaterial != null ? overrideMaterial : instanceMaterial;
+            if (selectedInstanceMeshData == null)
+            {
+                return;
+            }
+
+            var scales = selectedInstanceMeshData.scales;
+            var scaleIndex = enableMeshScalesetOverride ? math.clamp(meshScalesetOverride, 0, scales.Length - 1) : 0;
+            selectedScaleMeshData = scales[scaleIndex];
+
+            // Levels of detail: simple, static and melted, each a depth of the fragment hierarchy
+            var meshForLod = selectedScaleMeshData.meshForLod;
+            simpleMeshDepth = meshForLod[0];
+            staticMeshDepth = meshForLod[math.min(1, meshForLod.Length - 1)];
+            meltedMeshDepth = meshForLod[meshForLod.Length - 1];
+            simpleInstanceMesh = selectedScaleMeshData.meshes[simpleMeshDepth];
+            staticInstanceMesh = selectedScaleMeshData.meshes[staticMeshDepth];
+            meltedInstanceMesh = selectedScaleMeshData.meshes[meltedMeshDepth];
+            meshFragmentCount = selectedScaleMeshData.pivots.Length;
+
+            meshSize = simpleInstanceMesh.bounds.size;
+            float3 lossyScale = transform.lossyScale;
+            averageTransformLossyScale = math.csum(math.abs(lossyScale)) / 3f;
+            scaleInverted = lossyScale.x * lossyScale.y * lossyScale.z < 0 ? 1 : 0;
+            averageMeshScale = math.cmin(meshSize) > 0f ? math.csum(instanceSize / (float3)meshSize) / 3f : 1f;
+        }
+
+        JobHandle ScheduleVisualsUpdateJobs(JobHandle dependency)
+        {
+            if (!rendererReady)
+            {
+                return dependency;
+            }
+
+            // Sculptors only change the style while they are live, otherwise the fill is all that moves
+            if (liveSculptors)
+            {
+                updateDataTexturesJob.gridExtents = gridExtents;
+                updateDataTexturesJob.canRegrow = evalCanRegrow;
+                updateDataTexturesJob.unmeltable = unmeltable;
+                updateDataTexturesJob.edgeLength = edgeLength;
+                updateDataTexturesJob.nodeSculptorStates = nodeSculptorStatesDoubleBuffer.activeBuffer;
+                updateDataTexturesJob.nodeDynamicStates = volatileDynamicStateContainer;
+                updateDataTexturesJob.sourceFillDataTexture = sourceFillDataTexture.GetPixelData<v64>(0);
+                updateDataTexturesJob.styleDataTexture = styleDataTexture.GetPixelData<Color32>(0);
+                return updateDataTexturesJob.Schedule(texelCount, 64, dependency);
+            }
+
+            updateSourceFillDataTextureJob.gridExtents = gridExtents;
+            updateSourceFillDataTextureJob.canRegrow = evalCanRegrow;
+            updateSourceFillDataTextureJob.unmeltable = unmeltable;
+            updateSourceFillDataTextureJob.edgeLength = edgeLength;
+            updateSourceFillDataTextureJob.nodeDynamicStates = volatileDynamicStateContainer;
+            updateSourceFillDataTextureJob.sourceFillDataTexture = sourceFillDataTexture.GetPixelData<v64>(0);
+            return updateSourceFillDataTextureJob.Schedule(texelCount, 64, dependency);
+        }
+
+        void OnVisualsUpdateJobsCompleted()
+        {
+            if (!rendererReady)
+            {
+                return;
+            }
+
+            sourceFillDataTexture.Apply(false);
+            styleDataTexture.Apply(false);
+            fillDataTextureState = FillDataTextureState.Changed;
+            computeRunRequired = true;
+            UpdateRealityMelting();
+        }
+
+        void EnableVisuals()
+        {
+            renderVisualsCallback ??= new CameraDrawCallback(gameObject, (renderContext, camera) => RenderVisuals(camera));
+        }
+
+        void DisableVisuals()
+        {
+            renderVisualsCallback?.Stop();
+            renderVisualsCallback = null;
+        }
+
+        internal void RenderVisuals(Camera camera)
+        {
+            if (!rendererReady || !visualsAreValid || disableDrawing)
+            {
+                return;
+            }
+
+            if (worldBounds.SqrDistance(camera.transform.position) > cullDistance * cullDistance)
+            {
+                return;
+            }
+
+            if (earlyFrustumCulling)
+            {
+                GeometryUtility.CalculateFrustumPlanes(camera, frustumPlanes);
+                if (!GeometryUtility.TestPlanesAABB(frustumPlanes, worldBounds))
+                {
+                    return;
+                }
+            }
+
+            // Far from the camera the baked static mesh is shown instead
+            if (ToggleStaticMesh(camera))
+            {
+                return;
+            }
+
+            UpdateFillDataTexture();
+            ComputeInstanceData(camera);
+
+            visualsMaterialProps.SetMatrix(prop_LocalToWorld, transform.localToWorldMatrix);
+            DrawInstanceLevel(camera, simpleInstanceMesh, simpleInstanceDataIndexBuffer, simpleInstanceMeshArgsBuffer);
+            DrawInstanceLevel(camera, staticInstanceMesh, staticInstanceDataIndexBuffer, staticInstanceMeshArgsBuffer);
+            DrawInstanceLevel(camera, meltedInstanceMesh, meltedInstanceDataIndexBuffer, meltedInstanceMeshArgsBuffer);
+        }
+
+        void DrawInstanceLevel(Camera camera, Mesh levelMesh, ComputeBuffer instanceDataIndexBuffer, ComputeBuffer argsBuffer)
+        {
+            visualsMaterialProps.SetBuffer(prop_InstanceDataIndexBuffer, instanceDataIndexBuffer);
+            Graphics.DrawMeshInstancedIndirect(levelMesh, 0, selectedInstanceMaterial, worldBounds, argsBuffer, 0, visualsMaterialProps,
+                shadowCastingMode, receiveShadows, renderLayer, camera);
+        }
+
+        /// <summary>
+        /// The gradient from the controller's position to its end point, in this chunk's space: dot(packed, (p, 1)) is 0 at the base and 1 at the end
+        /// </summary>
+        float4 PackGlowGradient(SedimentChunkGradientController controller)
+        {
+            float3 basePoint = transform.InverseTransformPoint(controller.transform.position);
+            float3 endPoint = transform.InverseTransformPoint(controller.transform.TransformPoint(controller.gradientEndPointOffset));
+            float3 axis = endPoint - basePoint;
+            axis /= math.max(math.lengthsq(axis), math.EPSILON);
+            return new float4(axis, -math.dot(axis, basePoint));
+        }
+
+        void UpdateGlowGradient(SedimentChunkGradientController controller)
+        {
+            if (controller != null && controller == gradientController && visualsMaterialProps != null)
+            {
+                visualsMaterialProps.SetVector("_PackedGlowGradient", PackGlowGradient(controller));
+            }
+        }
+
+        void UpdateDepthTexture(DepthBaker baker)
+        {
+            if (baker != null && baker == depthBaker && visualsMaterialProps != null)
+            {
+                visualsMaterialProps.SetInt("_HasDepthTexture", baker.hasDepth ? 1 : 0);
+                if (baker.hasDepth)
+                {
+                    visualsMaterialProps.SetTexture("_DepthTexture", baker.depthTexture);
+                    visualsMaterialProps.SetMatrix("_WorldToDepth", baker.worldToLocal);
+                    visualsMaterialProps.SetVector("_DepthBoxSize", baker.boxSize);
+                }
+            }
         }
 
         #endregion

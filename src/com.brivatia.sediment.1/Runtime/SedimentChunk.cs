@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -12,9 +14,6 @@ using Unity.Burst.Intrinsics;
 
 namespace Brivatia
 {
-    [RequireComponent(typeof(TransformChangeDetector))]
-    [AddComponentMenu("Sediment/Solid Sediment Chunk")]
-    [ExecuteAlways]
     public partial class SedimentChunk : MonoBehaviour, ITransformChangeListener
     {
         #region Profiler
@@ -53,6 +52,164 @@ namespace Brivatia
             public bool becameFrozen => isFrozen && !wasFrozen;
             public bool becameUnfrozen => !isFrozen && wasFrozen;
         }
+        #endregion
+
+        #region Sculptors and snapshots
+
+        bool sculptorJobsScheduled;
+
+        public SnapshotType currentSnapshotType = SnapshotType.None;
+
+        SnapshotStateData selectedSnapshot => currentSnapshotType == SnapshotType.PostInteraction && postInteractionSnapshot != null ? postInteractionSnapshot : DefaultSnapshotState;
+
+        void SetupSculptorContainers()
+        {
+            using var _ = s_SetupSculptorContainersPerfMarker.Auto();
+
+            sculptorHierarchy = new NativeParallelMultiHashMap<int, SculptorInfo>(16, Allocator.Persistent);
+            allChunkSculptors = new List<SedimentChunkSculptor>();
+        }
+
+        void TearDownSculptorContainers()
+        {
+            if (sculptorHierarchy.IsCreated)
+            {
+                sculptorHierarchy.Dispose();
+            }
+            allChunkSculptors = null;
+        }
+
+        void SetupSnapshot()
+        {
+            using var _ = s_SetupSnapshotsPerfMarker.Auto();
+
+            DefaultSnapshotState ??= new SnapshotStateData();
+            currentSnapshotSculptors = new NativeParallelMultiHashMap<int, SculptorInfo>(4, Allocator.Persistent);
+        }
+
+        void TearDownSnapshot()
+        {
+            if (currentSnapshotSculptors.IsCreated)
+            {
+                currentSnapshotSculptors.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Collects the snapshot sculptors under the selected snapshot's hierarchy, which the dynamic state refresh applies
+        /// </summary>
+        void RefreshSnapshot()
+        {
+            using var _ = s_RefreshSnapshotPerfMarker.Auto();
+
+            if (!currentSnapshotSculptors.IsCreated)
+            {
+                return;
+            }
+
+            currentSnapshotSculptors.Clear();
+            var snapshotRoot = selectedSnapshot.sculptorHierarchy;
+            if (snapshotRoot != null)
+            {
+                FindSculptors(currentSnapshotSculptors, snapshotRoot, new SedimentChunkSculptor.Mode[] { SedimentChunkSculptor.Mode.Snapshot });
+            }
+        }
+
+        /// <summary>
+        /// Fills the hierarchy with the sculptors of the given modes: under root, or every sculptor allowed for this chunk when root is null.
+        /// Top level sculptors go under key 0, the children of a composite sculptor under its id.
+        /// </summary>
+        void FindSculptors(NativeParallelMultiHashMap<int, SculptorInfo> hierarchy, GameObject root, SedimentChunkSculptor.Mode[] modes)
+        {
+            using var _ = s_FindAllSculptorsPerfMarker.Auto();
+
+            hierarchy.Clear();
+            allChunkSculptors.Clear();
+            if (root != null)
+            {
+                root.GetComponentsInChildren(false, allChunkSculptors);
+            }
+            else if (Application.isPlaying)
+            {
+                EnvironmentalSedimentSystem.GetAllActiveChunkSculptorsForChunk(this, allChunkSculptors);
+            }
+            else
+            {
+                allChunkSculptors.AddRange(FindObjectsOfType<SedimentChunkSculptor>().Where(sculptor => sculptor.AllowedForChunk(this)));
+            }
+            allChunkSculptors.Sort((a, b) => a.transform.GetSiblingIndex() - b.transform.GetSiblingIndex());
+
+            // Values of a key come back newest first, so add in reverse to apply the sculptors in hierarchy order
+            for (int i = allChunkSculptors.Count - 1; i >= 0; i--)
+            {
+                var sculptor = allChunkSculptors[i];
+                if (!sculptor.isActiveAndEnabled || !sculptor.isValid)
+                {
+                    continue;
+                }
+
+                var parent = sculptor.transform.parent != null ? sculptor.transform.parent.GetComponent<SedimentChunkSculptor>() : null;
+                bool inComposite = parent != null && parent.shape == SedimentChunkSculptor.Shape.Composite && allChunkSculptors.Contains(parent);
+                if (!inComposite && Array.IndexOf(modes, sculptor.mode) < 0)
+                {
+                    continue;
+                }
+
+                float3 sculptorToChunkScale = (float3)sculptor.transform.lossyScale / (float3)transform.lossyScale;
+                hierarchy.Add(inComposite ? parent.GetInstanceID() : 0, new SculptorInfo
+                {
+                    sculptorId = sculptor.GetInstanceID(),
+                    transform = sculptor.transform.worldToLocalMatrix * transform.localToWorldMatrix,
+                    distanceScale = math.cmin(math.abs(sculptorToChunkScale)) / edgeLength,
+                    extent = sculptor.boxBounds.extents,
+                    radius = sculptor.sphereRadius,
+                    operationOnSediment = sculptor.operationOnSediment,
+                    shape = sculptor.shape,
+                    mode = sculptor.mode,
+                    hardness = sculptor.hardness,
+                    style = new float3(sculptor.spinStyle, sculptor.scaleStyle, sculptor.shrinkStyle)
+                });
+            }
+        }
+
+        JobHandle ScheduleSculptorJobs(JobHandle dependency)
+        {
+            using var _ = s_ApplySculptorsPerfMarker.Auto();
+
+            applySculptorsJob.sculptorHierarchy = sculptorHierarchy;
+            applySculptorsJob.startFilled = startFilled;
+            applySculptorsJob.initialStyle = new float3(initialSpinStyle, initialScaleStyle, initialShrinkStyle);
+            applySculptorsJob.nodeStaticStates = nodeStaticStates;
+            applySculptorsJob.nodeSculptorStates = nodeSculptorStatesDoubleBuffer.backBuffer;
+            sculptorJobsScheduled = true;
+
+            return applySculptorsJob.Schedule(nodeCount, 16, dependency);
+        }
+
+        void OnSculptorJobsCompleted()
+        {
+            if (sculptorJobsScheduled)
+            {
+                sculptorJobsScheduled = false;
+                nodeSculptorStatesDoubleBuffer.SwapBuffers();
+            }
+        }
+
+        /// <summary>
+        /// Applies the sculptors found now to the node capacities at once
+        /// </summary>
+        void ResetSculptors()
+        {
+            if (!nodeStaticStates.IsCreated || !sculptorHierarchy.IsCreated)
+            {
+                return;
+            }
+
+            FindSculptors(sculptorHierarchy, null, new SedimentChunkSculptor.Mode[] { SedimentChunkSculptor.Mode.Sculpt, SedimentChunkSculptor.Mode.Style });
+            ScheduleSculptorJobs(default).Complete();
+            OnSculptorJobsCompleted();
+        }
+
         #endregion
 
         #region Jobs
@@ -285,7 +442,7 @@ namespace Brivatia
 
                     switch (sculptor.mode)
                     {
-                        case SedimentChunkSculptor.Mode.Fill:
+                        case SedimentChunkSculptor.Mode.Sculpt:
                             float newSculptorDistance = SculptJobUtils.NodeFillValueRecursive(sculptorHierarchy, sculptor, nodeStaticState.localPosition);
 
                             sculptorDistance = SculptJobUtils.ApplyFillOperation(sculptor.operationOnSediment, sculptorDistance, newSculptorDistance);

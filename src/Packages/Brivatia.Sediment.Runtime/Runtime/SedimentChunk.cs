@@ -10,9 +10,6 @@ using Random = Unity.Mathematics.Random;
 
 namespace Brivatia
 {
-    [RequireComponent(typeof(TransformChangeDetector))]
-    [AddComponentMenu("Sediment/Solid Sediment Chunk")]
-    [ExecuteAlways]
     public partial class SedimentChunk : MonoBehaviour, ITransformChangeListener
     {
         internal JobHandle ScheduleUpdateJobs()

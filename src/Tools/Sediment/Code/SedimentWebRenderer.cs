@@ -87,7 +87,7 @@ namespace Brivatia
             {
                 Bounds bounds = new Bounds(transform.position, Vector3.one * 100);
 
-                transformBuffer = TextureUtil.EnsureBufferIsValidForCount(transformBuffer, transforms.Length);
+                transformBuffer = TextureUtil.EnsureBufferIsValidForCount<float4x4>(transformBuffer, transforms.Length);
                 transformBuffer.SetData(transforms);
 
                 materialProps.SetBuffer("_TransformBuffer", transformBuffer);

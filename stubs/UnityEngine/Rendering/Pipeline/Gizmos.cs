@@ -1,0 +1,17 @@
+// Stand-in for UnityEngine.Gizmos (part of the Unity stand-in, not the engine): keeps the colour and matrix;
+// the shapes draw nothing.
+namespace UnityEngine
+{
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawCube(Vector3 center, Vector3 size) { }
+        public static void DrawWireCube(Vector3 center, Vector3 size) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+        public static void DrawMesh(Mesh mesh) { }
+        public static void DrawWireMesh(Mesh mesh) { }
+    }
+}

@@ -1,0 +1,35 @@
+// Stand-in for Unity's value types (part of the Unity stand-in, not the engine): UnityEngine.Color32, four
+// bytes r, g, b, a in that order (the layout of an RGBA32 texture's raw data).
+using System.Runtime.InteropServices;
+
+namespace UnityEngine
+{
+    [StructLayout(LayoutKind.Sequential, Size = 4)]
+    public struct Color32
+    {
+        public byte r;
+        public byte g;
+        public byte b;
+        public byte a;
+
+        public Color32(byte r, byte g, byte b, byte a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public static implicit operator Color32(Color c)
+        {
+            return new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
+        }
+
+        public static implicit operator Color(Color32 c)
+        {
+            return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        }
+
+        static byte ToByte(float f) => (byte)System.Math.Round(Mathf.Clamp01(f) * 255f);
+    }
+}
