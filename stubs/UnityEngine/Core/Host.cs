@@ -152,6 +152,33 @@ namespace UnityEngine
     public static class Resources
     {
         static readonly Dictionary<(string, Type), Object> s_Loaded = new Dictionary<(string, Type), Object>();
+        static readonly System.Text.Json.JsonSerializerOptions s_JsonOptions = new System.Text.Json.JsonSerializerOptions
+        {
+            IncludeFields = true,
+            Converters = { new AssetReferenceConverter() }
+        };
+
+        // In a .json asset, a reference to another asset is its resource name, or {} for a blank one.
+        sealed class AssetReferenceConverter : System.Text.Json.Serialization.JsonConverterFactory
+        {
+            public override bool CanConvert(Type type) => typeof(Object).IsAssignableFrom(type) && !typeof(ScriptableObject).IsAssignableFrom(type);
+
+            public override System.Text.Json.Serialization.JsonConverter CreateConverter(Type type, System.Text.Json.JsonSerializerOptions options) =>
+                (System.Text.Json.Serialization.JsonConverter)Activator.CreateInstance(typeof(AssetReference<>).MakeGenericType(type));
+        }
+
+        sealed class AssetReference<T> : System.Text.Json.Serialization.JsonConverter<T> where T : Object
+        {
+            public override T Read(ref System.Text.Json.Utf8JsonReader reader, Type type, System.Text.Json.JsonSerializerOptions options)
+            {
+                if (reader.TokenType == System.Text.Json.JsonTokenType.String) return (T)Load(reader.GetString(), type);
+                reader.Skip();
+                return (T)Activator.CreateInstance(type, true);
+            }
+
+            public override void Write(System.Text.Json.Utf8JsonWriter writer, T value, System.Text.Json.JsonSerializerOptions options) =>
+                throw new NotSupportedException();
+        }
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
@@ -164,7 +191,7 @@ namespace UnityEngine
             if (found == null) return null;
             // A .json file fills the asset's public fields; any other file stands for a blank asset.
             var asset = found.EndsWith(".json")
-                ? (Object)System.Text.Json.JsonSerializer.Deserialize(System.IO.File.ReadAllText(found), type, new System.Text.Json.JsonSerializerOptions { IncludeFields = true })
+                ? (Object)System.Text.Json.JsonSerializer.Deserialize(System.IO.File.ReadAllText(found), type, s_JsonOptions)
                 : (Object)Activator.CreateInstance(type, true);
             asset.name = file;
             s_Loaded[(path, type)] = asset;
