@@ -678,7 +678,7 @@ namespace Brivatia
 
 		public static void AddSedimentToPuddle(float3 position, float radius, float sedimentAmount)
 		{
-			var puddleQueryAabb = new Bounds(position, new float3(radius));
+			var puddleQueryAabb = new Bounds(position, new float3(radius * 2));
 
 			foreach (var sedimentPuddle in instance.sedimentPuddles)
 			{
@@ -784,7 +784,7 @@ namespace Brivatia
 			result					= new SedimentPuddle.ClosestNodeQueryResult();
 			result.distance			= float.MaxValue;
 			
-			var queryBounds			= new Bounds(input.queryPosition, new float3(input.queryRange));
+			var queryBounds			= new Bounds(input.queryPosition, new float3(input.queryRange * 2));
 
 			bool found				= false;
 
@@ -816,7 +816,7 @@ namespace Brivatia
 			result = new SedimentPuddle.ShapeQueryResult();
 
 			var worldSpaceAabb = Bounding.LocalToWorldBounds(	Matrix4x4.TRS(worldSpaceInput.centre, worldSpaceInput.rotation, Vector3.one),
-																new Bounds(Vector3.zero, worldSpaceInput.extents));
+																new Bounds(Vector3.zero, worldSpaceInput.extents * 2));
 
 			bool anyFound = false;
 

@@ -461,11 +461,11 @@ namespace Brivatia
 
             public void Execute(int index)
             {
-                int validNodeCoordIndex = TextureIndexToNearestValidNodeCoord(index, gridExtents, out var isValid);
+                int validNodeCoordIndex = TextureIndexToNearestValidNodeCoord(index, gridExtents, out var isBorder);
 
                 NodeSculptorState nodeSculptorState = nodeSculptorStates[validNodeCoordIndex];
                 styleDataTexture[index] = PackSculptorStyle(nodeSculptorState);
-                if (!isValid)
+                if (isBorder)
                 {
                     // The fill data texture only needs to be written on non-valid positions. On valid positions, the source fill is 
                     // calculated dynamically on the gpu

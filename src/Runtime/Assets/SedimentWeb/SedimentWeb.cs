@@ -450,8 +450,8 @@ namespace Brivatia {
                 // Find index in the move direction to step
                 var position = startingGridPosition;
                 var incrementMask = new Vector2Int((int)Mathf.Sign(voxelToLight.x), (int)Mathf.Sign(voxelToLight.y));
-                var distanceFirstXGridIntersection = (voxelToLightDirection* (gridEdgeLength / voxelToLightDirection.x)).magnitude;
-                var distanceFirstYGridIntersection = (voxelToLightDirection* (gridEdgeLength / voxelToLightDirection.y)).magnitude;
+                var distanceFirstXGridIntersection = Mathf.Abs(gridEdgeLength / voxelToLightDirection.x);
+                var distanceFirstYGridIntersection = Mathf.Abs(gridEdgeLength / voxelToLightDirection.y);
                 var deltaDistances = new Vector2(distanceFirstXGridIntersection, distanceFirstYGridIntersection);
                 var currentDistance = deltaDistances*0.5f;
                 var sampleDelta = Vector2.zero;

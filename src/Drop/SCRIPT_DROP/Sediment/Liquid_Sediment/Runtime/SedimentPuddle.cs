@@ -1311,8 +1311,6 @@ namespace Brivatia
                         if (nodesVisitedFlags.IsSet(nodeIndex))
                             continue;
 
-                        nodesVisitedFlags.Set(nodeIndex, true);
-
                         var nodeDynamicState = nodeDynamicStates[nodeIndex];
 
                         // skip visiting this node if it is empty
@@ -1321,6 +1319,8 @@ namespace Brivatia
                         bool nodeFrozenState = nodeDynamicState.isFrozen;
                         if (!foundIsland) isFrozen = nodeFrozenState;
                         if (isFrozen != nodeFrozenState) continue;
+
+                        nodesVisitedFlags.Set(nodeIndex, true);
 
                         foundIsland = true;
                         islandsToNodesMultiMap.Add(k, nodeIndex);
@@ -1693,7 +1693,7 @@ namespace Brivatia
                         var localQueryOffsetFromCentre = ((float3)staticState.localPosition) - shapeQuery.centre;
 
                         var localQueryOffsetFromCentreAccountingForRotation = math.mul(shapeQuery.rotation, localQueryOffsetFromCentre);
-                        isNodeInside = math.all(localQueryOffsetFromCentreAccountingForRotation < shapeQuery.extents);
+                        isNodeInside = math.all(math.abs(localQueryOffsetFromCentreAccountingForRotation) < shapeQuery.extents);
                         break;
                     case QueryShape.Sphere:
                         isNodeInside = math.distancesq((float3)staticState.localPosition, shapeQuery.centre) < shapeQuery.extents.x * shapeQuery.extents.x;
