@@ -16,6 +16,9 @@ namespace Brivatia.Example
             var ground = new GameObject("Ground").AddComponent<BoxCollider>();
             ground.transform.position = new Vector3(0, -0.5f, 0);
             ground.size = new Vector3(10, 1, 10);
+            var camera = new GameObject("Camera").AddComponent<Camera>(); // the puddle draws on its render
+            camera.transform.SetPositionAndRotation(new Vector3(0, 10, 0), Quaternion.Euler(90, 0, 0));
+            var freezeParticles = new GameObject("Freeze particles").AddComponent<ParticleSystem>();
 
             var puddleObject = new GameObject("Puddle");
             puddleObject.SetActive(false);
@@ -24,6 +27,7 @@ namespace Brivatia.Example
             puddle.polygonVertices = new[] { new float2(-2, -2), new float2(2, -2), new float2(2, 2), new float2(0, 0.5f), new float2(-2, 2) };
             puddle.minDistanceBetweenPoints = 0.5f;
             puddle.projectToSurface = true;
+            puddle.overrideFreezeParticles = freezeParticles; // copied under the puddle
             puddleObject.SetActive(true);
             Host.Frame(1f / 30f);
             Console.WriteLine($"puddle: {puddle.simulationNodeCount} nodes, area {puddle.surfaceArea}, bounds {puddle.worldBounds.center} {puddle.worldBounds.size}");
@@ -41,6 +45,7 @@ namespace Brivatia.Example
             EnvironmentalSedimentSystem.sedimentPuddleStateChanged += e => Console.WriteLine($"state changed: {e.nodesFrozen} frozen, {e.nodesMelted} melted");
             EnvironmentalSedimentSystem.CastSpotlight(new float3(1.5f, 3, -1), new float3(0, -1, 0), 4, 10, EnvironmentalSedimentSystem.Action.Freeze);
             for (int i = 0; i < 4; i++) Host.Frame(1f / 30f);
+            Console.WriteLine($"freeze particles emitted: {puddle.GetComponentsInChildren<ParticleSystem>().Single().particleCount}");
             Console.WriteLine($"islands: {puddle.islandCount} ({string.Join(", ", puddle.islandDescriptions.Take(puddle.islandCount).Select(d => (d.isFrozen ? "frozen " : "liquid ") + d.nodeIndices.Count))})");
 
             var ray = new SedimentPuddle.RaycastInput { origin = new float3(1.5f, 3, -1), direction = new float3(0, -1, 0), distance = 5 };

@@ -19,6 +19,8 @@ namespace UnityEngine
 
         public static void Start()
         {
+            // The scene is reloaded for play mode: what edit mode enabled is disabled first, and enabled again below.
+            foreach (var c in components.ToArray()) c.Deactivate();
             Application.isPlaying = true;
             var methods = AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(Host).Assembly.GetName().Name))

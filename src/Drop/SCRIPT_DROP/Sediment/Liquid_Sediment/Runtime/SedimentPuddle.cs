@@ -3656,7 +3656,7 @@ namespace Brivatia
         {
             if (areAnyParticlesInstantiated)
             {
-                if (dataTextureReadbackRequest.done && dataTexture && dataTexture.IsCreated())
+                if (particleSpawnDataArray.IsCreated && dataTextureReadbackRequest.done && dataTexture && dataTexture.IsCreated())
                 {
                     dataTextureReadbackRequest = AsyncGPUReadback.Request(
                         dataTexture, 0, TextureFormat.RGBA32, OnDataTextureAsyncReadbackRequestCompleted);
