@@ -90,6 +90,20 @@ namespace Brivatia.Tests
         }
 
         [Fact]
+        public void ObstructedLightDoesNotMelt()
+        {
+            Play();
+            var roof = new GameObject("Roof").AddComponent<BoxCollider>();
+            roof.transform.position = new Vector3(1.5f, 3.2f, 1.5f);
+            roof.size = new Vector3(4f, 0.1f, 4f);
+            var chunk = MakeChunk(c => c.testLightsForObstruction = true);
+
+            Melt(30, new float3(1.5f, 3.5f, 1.5f));
+
+            Assert.Equal(1f, Fill(chunk, new int3(2, 5, 2)));
+        }
+
+        [Fact]
         public void FreezeSpotlightFreezesLitNodes()
         {
             Play();
