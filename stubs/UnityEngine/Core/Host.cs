@@ -17,6 +17,12 @@ namespace UnityEngine
         internal static readonly List<Object> pendingDestroys = new List<Object>();
         internal static bool inFrame;
 
+        static readonly RuntimeInitializeLoadType[] s_LoadOrder =
+        {
+            RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+            RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad, RuntimeInitializeLoadType.AfterSceneLoad
+        };
+
         public static void Start()
         {
             // The scene is reloaded for play mode: what edit mode enabled is disabled first, and enabled again below.
@@ -28,7 +34,7 @@ namespace UnityEngine
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
                 .Where(p => p.attribute != null)
-                .OrderBy(p => p.attribute.loadType);
+                .OrderBy(p => Array.IndexOf(s_LoadOrder, p.attribute.loadType));
             foreach (var (method, _) in methods) method.Invoke(null, null);
             foreach (var c in components.ToArray()) c.Activate();
         }
