@@ -159,7 +159,7 @@ namespace Brivatia
 					rotation = quaternion.identity,
 					extents = localBounds.extents
 				};
-				var job = ScheduleQueryJob(obb, dependency, selfQueryJobResultContainers, out selfQueryRegionFillJob);
+				var job = ScheduleQueryJob(obb, dependency, selfQueryJobResultContainers, out selfQueryRegionFillJob, volatileDynamicStateContainer);
 				return job;
 			} else {
 				return dependency;
@@ -191,7 +191,7 @@ namespace Brivatia
 			// Terminate at start boundary
 			float3 startedGridCoordsExact = (queryOriginToCenter / edgeLengthVector);
 			// Terminate at end boundary
-			float3 endedGridCoordsExact = (queryWorldObbExtents * 2f + min(queryOriginToCenter, 0f)) / edgeLengthVector;
+			float3 endedGridCoordsExact = (queryWorldObbExtents * 2f + queryOriginToCenter) / edgeLengthVector - max(floor(startedGridCoordsExact), 0f);
 
 			return new QueryGridVolume {
 				origin = max((int3)startedGridCoordsExact, int3.zero),
@@ -293,7 +293,7 @@ namespace Brivatia
 			return ScheduleQueryJob(queryObb, dependency, queryJobResultContainers, out queryJob);
 		}
 
-		internal JobHandle ScheduleQueryJob(QueryObb queryObb, JobHandle dependency, QueryJobResultContainers queryResultContainers, out QueryRegionFillJob queryJob)
+		internal JobHandle ScheduleQueryJob(QueryObb queryObb, JobHandle dependency, QueryJobResultContainers queryResultContainers, out QueryRegionFillJob queryJob, NativeArray<NodeDynamicState> nodeDynamicStates = default)
 		{
 			// Calculate the grid volume covered by the query obb.
 			QueryGridVolume queryGridVolume = CalculateQueryGridVolume(queryObb);
@@ -302,7 +302,7 @@ namespace Brivatia
 			// Initialize struct members
 			queryJob = new QueryRegionFillJob {
 				gridExtents = gridExtents,
-				nodeDynamicStates = activeDynamicStateContainer,
+				nodeDynamicStates = nodeDynamicStates.IsCreated ? nodeDynamicStates : activeDynamicStateContainer,
 				nodeSculptorStates = nodeSculptorStatesDoubleBuffer.activeBuffer,
 				nodeStaticStates = nodeStaticStates,
 				queryObb = queryObb,

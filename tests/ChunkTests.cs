@@ -197,7 +197,7 @@ namespace Brivatia.Tests
         {
             Play();
             MakeSculptor(new Vector3(0.25f, 0.25f, 0.25f), SedimentChunkSculptor.Shape.Box, SedimentChunkSculptor.Operation.Subtract);
-            var chunk = MakeChunk(c => typeof(SedimentChunk).GetField("querySelfDuringUpdate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(c, true));
+            var chunk = MakeChunk(c => { c.canRegrow = false; typeof(SedimentChunk).GetField("querySelfDuringUpdate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(c, true); });
             var volumeObject = new GameObject("Query");
             volumeObject.transform.position = new Vector3(0.5f, 0.5f, 0.5f);
             volumeObject.SetActive(false);
@@ -218,6 +218,19 @@ namespace Brivatia.Tests
             Assert.True(volume.TryGetAsyncQueryResult(out var async));
             Assert.Equal(7, async.nodesWithFillCount);
             Assert.Equal(215, chunk.selfQueryResult.nodesWithFillCount);
+
+            // A box off the cell boundaries still reaches every node centre it holds: 3 x 2 x 2
+            chunk.QueryFill(new SedimentChunk.QueryObb { center = new float3(2.3f, 1.35f, 1.9f), rotation = quaternion.identity, extents = new float3(0.6f, 0.5f, 0.45f) }, out var offGrid);
+            Assert.Equal(12, offGrid.nodesWithCapacityCount);
+            Assert.Equal(12, offGrid.nodesWithFillCount);
+
+            // Once the chunk rests, the self query holds the state of its last update: light stops as the corner empties
+            while (Fill(chunk, new int3(0, 5, 0)) > 0f)
+            {
+                Melt(1, new float3(0.25f, 3.5f, 0.25f), 20f);
+            }
+            Frames(5);
+            Assert.Equal(214, chunk.selfQueryResult.nodesWithFillCount);
         }
 
         [Fact]
