@@ -83,6 +83,11 @@ namespace Brivatia.Tests
             Assert.DoesNotContain(Enumerable.Range(0, l.simulationNodeCount), i => Position(l, i).x > 1.01f && Position(l, i).z > 1.01f);
             Assert.False(l.RaycastSync(RayDown(3, 3), out _)); // no triangle spans the notch
             Assert.True(l.RaycastSync(RayDown(3, 0.5f), out _));
+
+            // Fewer than 3 points: enabled without a triangulation, holding no nodes
+            var line = MakePuddle(new[] { new float2(0, 0), new float2(1, 0) });
+            Frames(2);
+            Assert.Equal(0, line.simulationNodeCount);
         }
 
         [Fact]
@@ -138,6 +143,13 @@ namespace Brivatia.Tests
             ESS.AddSedimentToPuddle(new float3(1, 0.4f, -1), 0.5f, 0.1f); // a drop above the puddle, within its radius
             Frames(1);
             Assert.True(puddle.totalFill > fill);
+
+            // A U whose notch cuts triangles away: the node at the notch's mouth keeps the area of all its kept triangles (0.145)
+            var u = MakePuddle(new[] { new float2(0, 0), new float2(6, 0), new float2(6, 4), new float2(4.5f, 4), new float2(4.5f, 1.5f), new float2(1.5f, 1.5f), new float2(1.5f, 4), new float2(0, 4) },
+                p => { p.minDistanceBetweenPoints = 0.6f; p.randomSeed = 7; }, new Vector3(10, 0, 0));
+            ESS.AddSedimentToPuddle(new float3(14.55f, 0, 3.95f), 0.5f, 0.02f);
+            Frames(1);
+            Assert.Equal(0.02f / 0.145f, u.totalFill, 2);
         }
 
         [Fact]
@@ -234,25 +246,30 @@ namespace Brivatia.Tests
             go.transform.position = centre;
             var volume = go.AddComponent<SedimentPuddleQueryVolume>();
             volume.shape = shape;
-            volume.extents = volume.radius = 0.8f;
+            volume.radius = 0.8f;
+            volume.extents = new float3(1.2f, 0.8f, 0.3f);
             volume.height = 1.6f;
+            go.transform.rotation = Quaternion.Euler(0, 30, 0);
             go.SetActive(true);
-            Frames(1);
+            Freeze();
 
-            int expected = Enumerable.Range(0, puddle.simulationNodeCount).Count(i =>
+            Func<int, bool> inside = i =>
             {
                 var offset = Position(puddle, i) - centre;
-                return shape == SedimentPuddle.QueryShape.Box ? math.all(math.abs(offset) < 0.8f)
+                return shape == SedimentPuddle.QueryShape.Box ? math.all(math.abs(math.rotate(Quaternion.Euler(0, -30, 0), offset)) < new float3(1.2f, 0.8f, 0.3f))
                     : shape == SedimentPuddle.QueryShape.Sphere ? math.length(offset) < 0.8f
                     : math.length(offset.xz) <= 0.8f;
-            });
-            Assert.True(expected > 0);
+            };
+            int expected = Enumerable.Range(0, puddle.simulationNodeCount).Count(inside);
+            int frozen = Enumerable.Range(0, puddle.simulationNodeCount).Count(i => inside(i) && Node(puddle, i).isFrozen);
+            Assert.True(expected > 0 && frozen > 0);
             Assert.True(puddle.ShapeQuerySync(volume.queryInput, out var result));
             Assert.Equal(expected, result.containedNodes);
             Assert.Equal(1f, result.normalisedFillAmount, 3);
             Assert.Equal(expected, volume.result.containedNodes);
             Assert.True(ESS.QueryPuddles(volume.queryInput, out result));
             Assert.Equal(expected, result.containedNodes);
+            Assert.Equal(frozen, result.frozenNodes);
         }
 
         [Theory]

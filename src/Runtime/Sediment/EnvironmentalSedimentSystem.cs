@@ -841,8 +841,11 @@ namespace Brivatia
 							 result = new SedimentPuddle.ShapeQueryResult()
 							 {
 								containedNodes		= totalNodes,
+								frozenNodes			= result.frozenNodes + puddleResult.frozenNodes,
 								normalisedFillAmount=	result.normalisedFillAmount	* normalisedContribution +
-														puddleResult.normalisedFillAmount * puddleNormalisedContribution
+														puddleResult.normalisedFillAmount * puddleNormalisedContribution,
+								normalisedFrozenAmount=	result.normalisedFrozenAmount	* normalisedContribution +
+														puddleResult.normalisedFrozenAmount * puddleNormalisedContribution
 							 };
 						}
 					}

@@ -426,6 +426,9 @@ namespace Brivatia
                 }
             }
 
+            for (int e = 0; e < filteredHalfEdges.Count; e += 1)
+                if (filteredHalfEdges[e] != -1 && filteredTriangles[filteredHalfEdges[e]] == -1) filteredHalfEdges[e] = -1;
+
             filteredSplitVertexCount = filteredTriangles.Count;
             if (triangulationHalfEdges.IsCreated) triangulationHalfEdges.Dispose();
             triangulationHalfEdges = filteredTriangles.ToNativeArray(Allocator.Persistent);
@@ -1692,7 +1695,7 @@ namespace Brivatia
                     case QueryShape.Box:
                         var localQueryOffsetFromCentre = ((float3)staticState.localPosition) - shapeQuery.centre;
 
-                        var localQueryOffsetFromCentreAccountingForRotation = math.mul(shapeQuery.rotation, localQueryOffsetFromCentre);
+                        var localQueryOffsetFromCentreAccountingForRotation = math.mul(math.inverse(shapeQuery.rotation), localQueryOffsetFromCentre);
                         isNodeInside = math.all(math.abs(localQueryOffsetFromCentreAccountingForRotation) < shapeQuery.extents);
                         break;
                     case QueryShape.Sphere:
@@ -3735,6 +3738,7 @@ namespace Brivatia
             SetUpTopology();
             RefreshGridProperties();
             RegenerateTopology();
+            if (!isTriangulationAvailable) return;
             OnEnableSnapshot();
             OnEnableSimulation();
             OnEnableFreezeMelt();
