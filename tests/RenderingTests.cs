@@ -97,6 +97,10 @@ namespace Brivatia.Tests
                 capture.Capture();
                 Assert.True(texture.IsCreated());
             }
+            using (var noTexture = new DepthCapture(null))
+            {
+                noTexture.Capture(); // nothing to draw into: skipped
+            }
         }
 
         [Fact]

@@ -29,12 +29,12 @@ namespace Brivatia.Tests
             return cone;
         }
 
-        static void MakeSculptor(SedimentWebSculptor.Shape shape, Vector3 position, float falloff)
+        static void MakeSculptor(SedimentWebSculptor.Shape shape, Vector3 position, float falloff, float innerRadius = 0.6f, Vector3? boxSize = null)
         {
             var sculptor = new GameObject("Sculptor").AddComponent<SedimentWebSculptor>();
             sculptor.transform.position = position;
-            (sculptor.shape, sculptor.innerRadius, sculptor.falloffDistance) = (shape, 0.6f, falloff);
-            sculptor.bounds = new Bounds(Vector3.zero, new Vector3(0.2f, 2f, 0.2f));
+            (sculptor.shape, sculptor.innerRadius, sculptor.falloffDistance) = (shape, innerRadius, falloff);
+            sculptor.bounds = new Bounds(Vector3.zero, boxSize ?? new Vector3(0.2f, 2f, 0.2f));
             sculptor.OnValidate();
         }
 
@@ -54,9 +54,9 @@ namespace Brivatia.Tests
         }
 
         [Theory]
-        [InlineData(SedimentWebSculptor.Shape.Sphere, 2f, 0.5f)] // carves down by its outer radius
-        [InlineData(SedimentWebSculptor.Shape.Box, 1.5f, 0.15f)] // down to its bottom, 0.3 with falloff
-        public void SculptorLowersMaxFill(SedimentWebSculptor.Shape shape, float height, float expected)
+        [InlineData(SedimentWebSculptor.Shape.Sphere, 2f, 0.5f, 0.841f)] // carves down by its outer radius
+        [InlineData(SedimentWebSculptor.Shape.Box, 1.5f, 0.05f, 0.931f)] // down to its bottom, 0.1 with falloff
+        public void SculptorLowersMaxFill(SedimentWebSculptor.Shape shape, float height, float expected, float expectedOffNode)
         {
             Play();
             MakeSculptor(shape, new Vector3(0.5f, height, 0.5f), 0.4f);
@@ -67,6 +67,13 @@ namespace Brivatia.Tests
             Assert.Equal(expected, web.activeNodeNativeArray[5].fillAmount, 3);
             Assert.Equal(2f * expected, web.activeNodeNativeArray[5].localCurrentPosition.y, 3);
             Assert.Equal(1f, web.GetNodeStaticState(15).maxFill);
+
+            // Centred off the nodes of a 5x5 web, 1 apart, 3 high: node (4,2) lies 1.118 from a sphere's centre,
+            // in the outer half of a box's falloff band, within either's reach
+            MakeSculptor(shape, new Vector3(12.9f, 3.2f, 2f), 0.5f, 1f, new Vector3(1.6f, 2f, 1.6f));
+            var offNode = MakeWeb(new Vector3(10f, 0f, 0f), (_, w) => (w.gridExtents, w.edgeLength, w.maxHeight) = (new Vector2Int(5, 5), 1f, 3f));
+            Frames(1);
+            Assert.Equal(expectedOffNode, offNode.GetNodeStaticState(14).maxFill, 3);
         }
 
         [Fact]

@@ -32,11 +32,11 @@ namespace Brivatia
             switch (shape)
             {
                 case Shape.Sphere:
-                    falloffBounds = new Bounds(Vector3.zero, Vector3.one * outerRadius);
+                    falloffBounds = new Bounds(Vector3.zero, Vector3.one * outerRadius * 2);
                     break;
                 case Shape.Box:
                     falloffBounds = bounds;
-                    falloffBounds.Expand(falloffDistance);
+                    falloffBounds.Expand(falloffDistance * 2);
                     break;
             }
         }

@@ -13,7 +13,7 @@ class CameraDepthPass : CustomPass {
     }
 
     protected override void Execute(CustomPassContext ctx) {
-        if (texture == null && normalAndDepthMaterial == null) return;
+        if (texture == null || normalAndDepthMaterial == null) return;
 
         // Only bake from the specific camera that corresponds to our baking camera
         if (bakingCamera == null || ctx.hdCamera.camera != bakingCamera) return;
