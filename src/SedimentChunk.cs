@@ -191,10 +191,11 @@ namespace Brivatia
 			// Terminate at start boundary
 			float3 startedGridCoordsExact = (queryOriginToCenter / edgeLengthVector);
 			// Terminate at end boundary
-			float3 endedGridCoordsExact = (queryWorldObbExtents * 2f + queryOriginToCenter) / edgeLengthVector - max(floor(startedGridCoordsExact), 0f);
+			int3 origin = max((int3)startedGridCoordsExact, int3.zero);
+			float3 endedGridCoordsExact = (queryWorldObbExtents * 2f + queryOriginToCenter) / edgeLengthVector - origin;
 
 			return new QueryGridVolume {
-				origin = max((int3)startedGridCoordsExact, int3.zero),
+				origin = origin,
 				// Only take up space up to the end
 				size = min((int3)ceil(endedGridCoordsExact), gridSize),
 			};
