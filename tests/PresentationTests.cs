@@ -129,7 +129,8 @@ namespace Brivatia.Tests
         {
             Play();
             var particles = new GameObject("Freeze particles").AddComponent<ParticleSystem>();
-            MakeChunk(c => c.overrideFreezeParticles = particles);
+            // One particle per node at least (edge 0.5), so the count does not hang on the chunk's random seed
+            MakeChunk(c => { c.overrideFreezeParticles = particles; c.freezeParticleDensity = 8f; });
 
             EnvironmentalSedimentSystem.CastSpotlight(new float3(1.25f, 4f, 1.25f), new float3(0f, -1f, 0f), 5f, 60f, EnvironmentalSedimentSystem.Action.Freeze);
             Frames(1);
