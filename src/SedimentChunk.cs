@@ -190,8 +190,8 @@ namespace Brivatia
 			float3 queryOriginToCenter = queryLocalObb.center - queryWorldObbExtents;
 			// Terminate at start boundary
 			float3 startedGridCoordsExact = (queryOriginToCenter / edgeLengthVector);
-			// Terminate at end boundary
 			int3 origin = max((int3)startedGridCoordsExact, int3.zero);
+			// Terminate at end boundary
 			float3 endedGridCoordsExact = (queryWorldObbExtents * 2f + queryOriginToCenter) / edgeLengthVector - origin;
 
 			return new QueryGridVolume {
