@@ -54,9 +54,9 @@ namespace Brivatia.Tests
         }
 
         [Theory]
-        [InlineData(SedimentWebSculptor.Shape.Sphere, 2f, 0.5f, 0.841f)] // carves down by its outer radius
-        [InlineData(SedimentWebSculptor.Shape.Box, 1.5f, 0.05f, 0.931f)] // down to its bottom, 0.1 with falloff
-        public void SculptorLowersMaxFill(SedimentWebSculptor.Shape shape, float height, float expected, float expectedOffNode)
+        [InlineData(SedimentWebSculptor.Shape.Sphere, 2f, 0.5f, 0.841f, 0.903f)] // carves down by its outer radius
+        [InlineData(SedimentWebSculptor.Shape.Box, 1.5f, 0.05f, 0.931f, 0.667f)] // down to its bottom, 0.1 with falloff
+        public void SculptorLowersMaxFill(SedimentWebSculptor.Shape shape, float height, float expected, float expectedOffNode, float expectedSmall)
         {
             Play();
             MakeSculptor(shape, new Vector3(0.5f, height, 0.5f), 0.4f);
@@ -74,6 +74,12 @@ namespace Brivatia.Tests
             var offNode = MakeWeb(new Vector3(10f, 0f, 0f), (_, w) => (w.gridExtents, w.edgeLength, w.maxHeight) = (new Vector2Int(5, 5), 1f, 3f));
             Frames(1);
             Assert.Equal(expectedOffNode, offNode.GetNodeStaticState(14).maxFill, 3);
+
+            // A small one on a like web: node (3,2) lies past the centre's cell, 0.224 from it, within its 0.5 reach
+            MakeSculptor(shape, new Vector3(22.9f, 3.2f, 2f), 0.2f, 0.3f);
+            var small = MakeWeb(new Vector3(20f, 0f, 0f), (_, w) => (w.gridExtents, w.edgeLength, w.maxHeight) = (new Vector2Int(5, 5), 1f, 3f));
+            Frames(1);
+            Assert.Equal(expectedSmall, small.GetNodeStaticState(13).maxFill, 3);
         }
 
         [Fact]

@@ -306,7 +306,7 @@ namespace Brivatia {
                 var localSculptorCenter = sculptorToSedimentWeb.MultiplyPoint(bounds.center);
                 var gridRangeToProcess = Mathf.CeilToInt(bounds.extents.magnitude / edgeLength);
                 var roundedDownCenter = (int3)floor(localSculptorCenter / edgeLength);
-                var gridBoundsToProcess = new BoundsInt(roundedDownCenter.x - gridRangeToProcess, roundedDownCenter.z - gridRangeToProcess, 0, gridRangeToProcess * 2, gridRangeToProcess * 2, 1);
+                var gridBoundsToProcess = new BoundsInt(roundedDownCenter.x - gridRangeToProcess, roundedDownCenter.z - gridRangeToProcess, 0, gridRangeToProcess * 2 + 1, gridRangeToProcess * 2 + 1, 1);
                 foreach (var gridPosition in gridBoundsToProcess.allPositionsWithin) {
                     var gridIndex = GridPositionToIndex((Vector2Int)gridPosition, gridExtents);
                     if (gridIndex >= 0) {
