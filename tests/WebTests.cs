@@ -70,14 +70,15 @@ namespace Brivatia.Tests
 
             // Centred off the nodes of a 5x5 web, 1 apart, 3 high: node (4,2) lies 1.118 from a sphere's centre,
             // in the outer half of a box's falloff band, within either's reach
+            Action<GameObject, SedimentWeb> fiveByFive = (_, w) => (w.gridExtents, w.edgeLength, w.maxHeight) = (new Vector2Int(5, 5), 1f, 3f);
             MakeSculptor(shape, new Vector3(12.9f, 3.2f, 2f), 0.5f, 1f, new Vector3(1.6f, 2f, 1.6f));
-            var offNode = MakeWeb(new Vector3(10f, 0f, 0f), (_, w) => (w.gridExtents, w.edgeLength, w.maxHeight) = (new Vector2Int(5, 5), 1f, 3f));
+            var offNode = MakeWeb(new Vector3(10f, 0f, 0f), fiveByFive);
             Frames(1);
             Assert.Equal(expectedOffNode, offNode.GetNodeStaticState(14).maxFill, 3);
 
             // A small one on a like web: node (3,2) lies past the centre's cell, 0.224 from it, within its 0.5 reach
             MakeSculptor(shape, new Vector3(22.9f, 3.2f, 2f), 0.2f, 0.3f);
-            var small = MakeWeb(new Vector3(20f, 0f, 0f), (_, w) => (w.gridExtents, w.edgeLength, w.maxHeight) = (new Vector2Int(5, 5), 1f, 3f));
+            var small = MakeWeb(new Vector3(20f, 0f, 0f), fiveByFive);
             Frames(1);
             Assert.Equal(expectedSmall, small.GetNodeStaticState(13).maxFill, 3);
         }
