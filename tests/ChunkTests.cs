@@ -101,6 +101,16 @@ namespace Brivatia.Tests
             Melt(30, new float3(1.5f, 3.5f, 1.5f));
 
             Assert.Equal(1f, Fill(chunk, new int3(2, 5, 2)));
+
+            // With a second light, from below and unobstructed, each light keeps its own shadow rays
+            for (int i = 0; i < 30; i++)
+            {
+                EnvironmentalSedimentSystem.CastSpotlight(new float3(1.5f, 3.5f, 1.5f), Down, 3f, 60f, EnvironmentalSedimentSystem.Action.Melt);
+                EnvironmentalSedimentSystem.CastSpotlight(new float3(1.5f, -0.5f, 1.5f), -Down, 3f, 60f, EnvironmentalSedimentSystem.Action.Melt);
+                Frames(1);
+            }
+            Assert.Equal(1f, Fill(chunk, new int3(2, 5, 2)));
+            Assert.True(Fill(chunk, new int3(2, 0, 2)) < 1f);
         }
 
         [Fact]

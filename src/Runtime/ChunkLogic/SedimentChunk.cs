@@ -263,9 +263,9 @@ namespace Brivatia
                     {
                         var spotlight = freezeSpotlights[i];
                         var hitByShadow = false;
-                        if (raycastResults.Length > 0)
+                        if (raycastResults.Length > 0 && i < MaxPendingSpotlightsPerFrame)
                         {
-                            var spotlightRaycastResultIndex = i * MaxPendingSpotlightsPerFrame + index;
+                            var spotlightRaycastResultIndex = i * nodeStaticStates.Length + index;
                             hitByShadow = raycastResults[spotlightRaycastResultIndex].distance > 0;
                         }
                         if (!hitByShadow && IsNodeWithinSpotlightCone(spotlight, nodeStaticState, out var biasedShadowSpaceNodeCenter, out var perimeterDir))
@@ -286,9 +286,9 @@ namespace Brivatia
                 {
                     var spotlight = meltSpotlights[i];
                     var hitByShadow = false;
-                    if (raycastResults.Length > 0)
+                    if (raycastResults.Length > 0 && i < MaxPendingSpotlightsPerFrame)
                     {
-                        var spotlightRaycastResultIndex = i * MaxPendingSpotlightsPerFrame + index;
+                        var spotlightRaycastResultIndex = i * nodeStaticStates.Length + index;
                         hitByShadow = raycastResults[spotlightRaycastResultIndex].distance > 0;
                     }
                     if (hitByShadow)

@@ -548,7 +548,7 @@ namespace Brivatia
                         
                         float3 source = freezeSpotlights[i].lightOrigin - staticState.localPosition;
                         float3 voxelToLightDirectionWorld = math.rotate(chunkWorldMatrix, source);
-                        int bufferIndex = i * MaxPendingSpotlightsPerFrame + surfaceIndex;
+                        int bufferIndex = i * staticStates.Length + surfaceIndex;
 
                         raycastCommands[bufferIndex] = new RaycastCommand(nodeWorldPosition, math.normalize(voxelToLightDirectionWorld), 
                             math.length(voxelToLightDirectionWorld), layerMask);
@@ -564,7 +564,7 @@ namespace Brivatia
                         
                         float3 source = meltSpotlights[i].lightOrigin - staticState.localPosition;
                         float3 voxelToLightDirectionWorld = math.rotate(chunkWorldMatrix, source);
-                        int bufferIndex = i * MaxPendingSpotlightsPerFrame + surfaceIndex;
+                        int bufferIndex = i * staticStates.Length + surfaceIndex;
 
                         raycastCommands[bufferIndex] = new RaycastCommand(nodeWorldPosition, math.normalize(voxelToLightDirectionWorld), 
                             math.length(voxelToLightDirectionWorld), layerMask);
