@@ -248,8 +248,8 @@ namespace Brivatia
 
                 sourceFillDataTexture[index] = new v64(
                     PackFillDistance(GridDistanceToWorldDistance(fillAmount, edgeLength)),
-                    PackFillDistance(GridDistanceToWorldDistance(meltFracture, edgeLength)),
                     PackFillDistance(GridDistanceToWorldDistance(meltGlow, edgeLength)),
+                    PackFillDistance(GridDistanceToWorldDistance(meltFracture, edgeLength)),
                     PackFillDistance(sculptorState.sculptorDistance) );
                 styleDataTexture[index] = PackSculptorStyle(sculptorState);
             }
