@@ -349,7 +349,7 @@ namespace Brivatia
                 for (int i = 0; i < realityMeltingObjects.Length; ++i)
                 {
                     MeshRenderer meshRenderer = realityMeltingObjects[i];
-                    Material[] sharedMaterials = meshRenderer.sharedMaterials;
+                    Material[] sharedMaterials = meshRenderer ? meshRenderer.sharedMaterials : null;
                     realityObjectSharedMaterialCounts[i] = sharedMaterials != null ? sharedMaterials.Length : 0;
                     for (int j = 0; j < realityObjectSharedMaterialCounts[i]; ++j)
                     {
@@ -374,7 +374,7 @@ namespace Brivatia
                 for (int i = 0; i < realityMeltingSkinnedMeshes.Length; ++i)
                 {
                     SkinnedMeshRenderer meshRenderer = realityMeltingSkinnedMeshes[i];
-                    Material[] sharedMaterials = meshRenderer.sharedMaterials;
+                    Material[] sharedMaterials = meshRenderer ? meshRenderer.sharedMaterials : null;
                     realitySkinnedMeshesSharedMaterialCounts[i] = sharedMaterials != null ? sharedMaterials.Length : 0;
                     for (int j = 0; j < realitySkinnedMeshesSharedMaterialCounts[i]; ++j)
                     {
