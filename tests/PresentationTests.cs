@@ -54,6 +54,11 @@ namespace Brivatia.Tests
             Assert.Equal(0xffff, Texel(chunk, new int3(0, 0, 0)).UShort0);
             Assert.Equal("Propagating", Private<object>(chunk, "fillDataTextureState").ToString());
 
+            // Glow (y) cools faster than fracture (z), also when the live sculptors rewrite the whole texture
+            chunk.liveSculptors = true;
+            Frames(3);
+            Assert.True(Texel(chunk, new int3(1, 6, 1)).UShort1 < Texel(chunk, new int3(1, 6, 1)).UShort2);
+
             chunk.disableDrawing = true;
             chunk.UndoMelting();
             Frames(2);
@@ -122,6 +127,11 @@ namespace Brivatia.Tests
             // The world to data matrix follows the moved chunk on the visuals update
             Assert.Equal(properties.GetMatrix("_WorldToSedimentChunkData").MultiplyPoint(new Vector3(0f, 2f, 0f)),
                 Private<Matrix4x4>(chunk, "localToDataMatrix").MultiplyPoint(Vector3.zero));
+
+            // An empty entry is passed over, as the update passes over it
+            chunk.realityMeltingObjects = new[] { null, reality };
+            chunk.RefreshRealityMelting();
+            Frames(1);
         }
 
         [Fact]
