@@ -263,7 +263,8 @@ namespace Brivatia.Tests
         [Theory]
         [InlineData(0f)]
         [InlineData(0.5f)]
-        public void MeltedFillArrivesInTheConnectedPuddleAfterItsDelay(float timeDelay)
+        [InlineData(0.5f, true)]
+        public void MeltedFillArrivesInTheConnectedPuddleAfterItsDelay(float timeDelay, bool raisedOnEnabledConnector = false)
         {
             Play();
             var chunk = MakeChunk();
@@ -274,8 +275,14 @@ namespace Brivatia.Tests
             var connector = connectorObject.AddComponent<SedimentMeltConnector>();
             connector.chunk = chunk;
             connector.puddle = puddle;
-            connector.timeDelay = timeDelay;
+            connector.timeDelay = raisedOnEnabledConnector ? 0f : timeDelay;
             connectorObject.SetActive(true);
+            if (raisedOnEnabledConnector)
+            {
+                // As the inspector does, once the connector has its mapping
+                connector.timeDelay = timeDelay;
+                typeof(SedimentMeltConnector).GetMethod("OnValidate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(connector, null);
+            }
 
             Melt(6, new float3(1.5f, 3.5f, 1.5f));
             float early = puddle.totalFill;

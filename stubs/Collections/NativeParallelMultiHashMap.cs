@@ -31,6 +31,22 @@ namespace Unity.Collections
 
         public void Add(TKey key, TValue item) => AddTo(m_Table, key, item);
 
+        public int Capacity
+        {
+            get => m_Table.EnsureCapacity(0);
+            set => m_Table.EnsureCapacity(value);
+        }
+
+        public int Count()
+        {
+            int count = 0;
+            foreach (var values in m_Table.Values)
+            {
+                count += values.Count;
+            }
+            return count;
+        }
+
         public int CountValuesForKey(TKey key) => m_Table.TryGetValue(key, out var values) ? values.Count : 0;
 
         public bool TryGetFirstValue(TKey key, out TValue item, out NativeParallelMultiHashMapIterator<TKey> it)

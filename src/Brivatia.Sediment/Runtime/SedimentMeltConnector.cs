@@ -157,6 +157,12 @@ namespace Brivatia
 					puddleNodesDelayLine.Dispose();
 				}
 				puddleNodesDelayLine = new NativeParallelMultiHashMap<int, DelayedFillInfo>(delayLineBlockCount, Allocator.Persistent);
+
+				if (puddleNodesDelayLineFillChangeCache.IsCreated)
+				{
+					puddleNodesDelayLineFillChangeCache.Dispose();
+				}
+				puddleNodesDelayLineFillChangeCache = new NativeAccumulatorFloatArray(puddleSimulationNodeCount, Allocator.Persistent);
 			}
 			else
 			{
@@ -415,6 +421,12 @@ namespace Brivatia
 					cacheFillChangesJob.nodeConnections = nodeConnections;
 					cacheFillChangesJob.fillChangeCache = puddleNodesDelayLineFillChangeCache;
 
+					// At most one entry per puddle node is added each frame, however short the frames are
+					if (puddleNodesDelayLine.Capacity < puddleNodesDelayLine.Count() + puddle.simulationNodeCount)
+					{
+						puddleNodesDelayLine.Capacity = puddleNodesDelayLine.Count() + puddle.simulationNodeCount;
+					}
+
 					enqueueCachedFillChangesJob.cachedFillChanges = puddleNodesDelayLineFillChangeCache;
 					enqueueCachedFillChangesJob.delayLineWriter = puddleNodesDelayLine.AsParallelWriter();
 					enqueueCachedFillChangesJob.timeDelay = timeDelay;
@@ -428,7 +440,8 @@ namespace Brivatia
 					handle = cacheFillChangesJob.Schedule(chunk.fillChangesList, 16, dependency);
 					handle = enqueueCachedFillChangesJob.Schedule(puddle.simulationNodeCount, 16, handle);
 					handle = updateDelayLineJob.Schedule(puddle.simulationNodeCount, 16, handle);
-					handle = applyDelayedFillChangesToPuddleNodesJob.Schedule(puddle.simulationNodeCount, 16, handle);
+					// One batch, so a single worker removes entries from the delay line
+					handle = applyDelayedFillChangesToPuddleNodesJob.Schedule(puddle.simulationNodeCount, puddle.simulationNodeCount, handle);
 				}
 				else
 				{
