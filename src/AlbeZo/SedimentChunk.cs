@@ -360,6 +360,13 @@ namespace Brivatia
                     combinedMesh.CombineMeshes(combine, true, false);
                 }
 
+                foreach (CombineInstance levelMesh in combine)
+                {
+                    SedimentUtil.DestroyObjectAppropriately(levelMesh.mesh);
+                }
+
+                bakedStaticMesh = combinedMesh;
+
                 MeshFilter meshFilter = gameObject.GetComponent<MeshFilter>();
 
                 if (meshFilter == null)
@@ -536,6 +543,7 @@ namespace Brivatia
                 meshIndexBuffer.Release();
                 bakedMeshTriangleBuffer.Release();
                 triangleCountBuffer.Release();
+                SedimentUtil.DestroyObjectAppropriately(bakeMeshShader);
 
                 return bakedStaticMesh;
             }
