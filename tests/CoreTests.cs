@@ -126,6 +126,7 @@ namespace Brivatia.Tests
                 geo.size = i;
                 geos.Add(geo);
             }
+            geos.Add(null); // an unassigned slot is passed over
             var go = new GameObject("Effector");
             go.SetActive(false);
             var effector = go.AddComponent<SedimentEffector>();
@@ -143,6 +144,10 @@ namespace Brivatia.Tests
             geos[2].transform.position = Vector3.up;
             Frames(1);
             Assert.Equal(geos[2].transform.worldToLocalMatrix, effector.transforms[1]);
+
+            geos[2].weight = 0.25f; // a weight alone changed
+            Frames(1);
+            Assert.Equal(new Vector4(3f, 0.5f, 0.25f, 0f), effector.props[1]);
         }
 
         [Fact]

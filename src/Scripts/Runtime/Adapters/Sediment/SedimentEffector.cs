@@ -33,7 +33,7 @@ namespace Brivatia
 
         const int MAX_GEO = 6;
 
-        readonly HashState hashState = new HashState(MAX_GEO * 4);
+        readonly HashState hashState = new HashState(MAX_GEO * 5);
 
         [HideInInspector]
         public Matrix4x4[] transforms;
@@ -76,7 +76,7 @@ namespace Brivatia
 
             for (int i=0; i<MAX_GEO; i++)
             {
-                if (i < geoCount && geometry[i].isActiveAndEnabled)
+                if (i < geoCount && geometry[i] != null && geometry[i].isActiveAndEnabled)
                 {
                     transforms[count] = geometry[i].transform.worldToLocalMatrix;
                     sizes[count] = geometry[i].size;
@@ -102,6 +102,11 @@ namespace Brivatia
 
             foreach (var geo in geometry)
             {
+                if (geo == null)
+                {
+                    continue;
+                }
+
                 if (geo.hasMoved)
                 {
                     return true;
@@ -111,6 +116,7 @@ namespace Brivatia
                 hashState.Add(geo.isActiveAndEnabled ? 1 : 0);
                 hashState.Add(geo.size);
                 hashState.Add(geo.blur);
+                hashState.Add(geo.weight);
             }
 
             var hash = hashState.ComputeHash();
