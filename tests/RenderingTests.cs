@@ -85,6 +85,15 @@ namespace Brivatia.Tests
         }
 
         [Fact]
+        public void ResizeTextureKeepsASizedTextureAndReleasesOneItReplaces()
+        {
+            var texture = TextureUtil.ResizeTexture(null, 8, 8);
+            Assert.Same(texture, TextureUtil.ResizeTexture(texture, 8, 8));
+            var resized = TextureUtil.ResizeTexture(texture, 16, 8);
+            Assert.True(resized.IsCreated() && resized.width == 16 && !texture.IsCreated());
+        }
+
+        [Fact]
         public void DepthCaptureRendersIntoItsTextureOnlyFromItsOwnCamera()
         {
             Play();

@@ -9,6 +9,11 @@ namespace Brivatia
         {
             if (texture == null || texture.width != width || texture.height != height)
             {
+                if (texture != null)
+                {
+                    texture.Release();
+                }
+
                 texture = new RenderTexture(width, height, 0, RenderTextureFormat.ARGBFloat)
                 {
                     enableRandomWrite = true
