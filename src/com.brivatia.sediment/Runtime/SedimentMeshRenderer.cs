@@ -72,7 +72,11 @@ namespace Brivatia {
         }
         
         private void CameraBeginsRendering(ScriptableRenderContext renderContext, Camera camera) {
-            for (var i = 0; i < sedimentMesh.sedimentFaces.Count(); i++) {
+            if (sedimentRenderers == null) {
+                return;
+            }
+
+            for (var i = 0; i < sedimentRenderers.Count; i++) {
                 sedimentRenderers[i].Draw();
             }
         }

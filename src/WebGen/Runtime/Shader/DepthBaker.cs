@@ -82,6 +82,7 @@ namespace Brivatia
       RenderTexture.active = depthRenderTexture;
 
       // Can only read pixel data from a 2D texture, so convert
+      if (depthTexture2D != null) SedimentUtil.DestroyObjectAppropriately(depthTexture2D);
       depthTexture2D = new Texture2D(
         depthRenderTexture.width,
         depthRenderTexture.height,
@@ -246,7 +247,8 @@ namespace Brivatia
 
     void SetupDeptCapture()
     {
-      CreateTexture();
+      if (depthRenderTexture == null) CreateTexture();
+      else ResizeTexture();
       playmodeCaptured = false;
 
       if (InEditMode()) CaptureDepth();
@@ -255,6 +257,7 @@ namespace Brivatia
     public void TearDownDepthCapture()
     {
       depthRenderTexture?.Release();
+      if (depthRenderTexture != null) SedimentUtil.DestroyObjectAppropriately(depthRenderTexture);
       depthRenderTexture = null;
     }
 
