@@ -51,6 +51,10 @@ namespace Brivatia.Tests
             Assert.Equal(new Vector3((expectedX - 1) * 0.5f, 2f, (expectedY - 1) * 0.5f), last.localPosition);
             Assert.Equal(new Vector2Int(expectedX - 1, expectedY - 1), last.gridPosition);
             Assert.Equal(1f, web.activeNodeNativeArray[web.nodeCount - 1].fillAmount);
+
+            // With the debug surface mesh on, it lays out the same grid
+            var debug = MakeWeb(new Vector3(10f, 0f, 0f), (_, w) => (w.gridExtents, w.enableDebugSurfaceMesh) = (new Vector2Int(x, y), true));
+            Assert.Equal(expectedX * expectedY, debug.activeNodeNativeArray.Length);
         }
 
         [Theory]

@@ -215,7 +215,7 @@ namespace Brivatia {
 
             int index = GridPositionToIndex(gridPosition, gridExtents);
             if (index >= 0) {
-                webNode            = activeNodeNativeArray[index];
+                webNode            = activeNodeNativeArray.IsCreated ? activeNodeNativeArray[index] : nodes[index];
                 webNodeStaticState = nodeStaticStates[index];
                 
                 return true;
