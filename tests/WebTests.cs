@@ -166,7 +166,8 @@ namespace Brivatia.Tests
             for (int j = 0; j < 4; j++)
                 connector.webNodeConnections[j] = new SedimentWebConnector.WebNodeConnection { nodeGridPositionOnWebA = new Vector2Int(3, j), nodeGridPositionOnWebB = new Vector2Int(0, j) };
             // The editor builds the seam mesh through OnValidate
-            typeof(SedimentWebConnector).GetMethod("OnValidate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connector, null);
+            var onValidate = typeof(SedimentWebConnector).GetMethod("OnValidate", BindingFlags.NonPublic | BindingFlags.Instance);
+            onValidate.Invoke(connector, null);
             seam.SetActive(true);
 
             var cone = MakeCone(new Vector3(2.3f, 3.5f, 0.5f), new Vector3(0.2f, -1.5f, 0f), SedimentWeb.Action.Recede);
@@ -185,6 +186,11 @@ namespace Brivatia.Tests
                 Assert.Equal(a.fillAmount, b.connectedNodeAmount);
                 if (j < 3) Assert.Equal(webB.transform.TransformPoint(b.localCurrentPosition), mesh.vertices[6 * j + 2]);
             }
+
+            // Cut to one connection, the seam keeps none of its old quads
+            connector.webNodeConnections = connector.webNodeConnections[..1];
+            onValidate.Invoke(connector, null);
+            Assert.Equal(0, mesh.vertexCount);
         }
 
         [Fact]

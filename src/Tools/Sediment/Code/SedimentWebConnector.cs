@@ -112,9 +112,9 @@ namespace Brivatia
 
                 }
 
+                connectorWebMesh.Clear();
                 if (vertices.Count > 0)
                 {
-                    connectorWebMesh.Clear();
                     connectorWebMesh.vertices = vertices.ToArray();
                     connectorWebMesh.triangles = triangles.ToArray();
                     connectorWebMesh.uv = uvs.ToArray();
