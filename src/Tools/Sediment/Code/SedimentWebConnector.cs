@@ -52,7 +52,7 @@ namespace Brivatia
 
         void GenerateMesh()
         {
-            if (connectorWebMesh != null)
+            if (connectorWebMesh != null && isValid)
             {
                 List<Vector3> vertices = new List<Vector3>();
                 List<int> triangles = new List<int>();
