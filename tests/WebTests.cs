@@ -215,6 +215,14 @@ namespace Brivatia.Tests
             Assert.Equal(new[] { new Vector3(0f, 2f, 0f), new Vector3(0f, 2f, 0.5f), new Vector3(0.5f, 2f, 0f) }, mesh.vertices[..3]);
             Assert.Same(web.webNodeDataTexture, material.GetTexture("_WebNodeDataTexture"));
             Assert.Equal(8, material.GetTexture("_BoundaryTexture").width);
+
+            // Disabled and enabled again, it gives up its boundary texture for a new one
+            var boundary = material.GetTexture("_BoundaryTexture");
+            renderer.enabled = false;
+            renderer.enabled = true;
+            Frames(1);
+            Assert.True(boundary == null);
+            Assert.Equal(8, material.GetTexture("_BoundaryTexture").width);
         }
     }
 }

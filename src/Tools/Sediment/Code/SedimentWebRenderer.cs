@@ -67,6 +67,11 @@ namespace Brivatia
         void OnDisable()
         {
             transformBuffer?.Release();
+
+            if (currentBoundaryTexture)
+                SedimentUtil.DestroyObjectAppropriately(currentBoundaryTexture);
+            if (lastBoundaryTexture)
+                SedimentUtil.DestroyObjectAppropriately(lastBoundaryTexture);
         }
 
         // Update is called once per frame
