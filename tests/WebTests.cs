@@ -29,10 +29,10 @@ namespace Brivatia.Tests
             return cone;
         }
 
-        static void MakeSculptor(SedimentWebSculptor.Shape shape, Vector3 position, float falloff, float innerRadius = 0.6f, Vector3? boxSize = null)
+        static void MakeSculptor(SedimentWebSculptor.Shape shape, Vector3 position, float falloff, float innerRadius = 0.6f, Vector3? boxSize = null, Quaternion? rotation = null)
         {
             var sculptor = new GameObject("Sculptor").AddComponent<SedimentWebSculptor>();
-            sculptor.transform.position = position;
+            sculptor.transform.SetPositionAndRotation(position, rotation ?? Quaternion.identity);
             (sculptor.shape, sculptor.innerRadius, sculptor.falloffDistance) = (shape, innerRadius, falloff);
             sculptor.bounds = new Bounds(Vector3.zero, boxSize ?? new Vector3(0.2f, 2f, 0.2f));
             sculptor.OnValidate();
@@ -85,6 +85,12 @@ namespace Brivatia.Tests
             var small = MakeWeb(new Vector3(20f, 0f, 0f), fiveByFive);
             Frames(1);
             Assert.Equal(expectedSmall, small.GetNodeStaticState(13).maxFill, 3);
+
+            // Turned a quarter about x, the box's height along its z, it carves node (1,1) as the first one does
+            MakeSculptor(shape, new Vector3(30.5f, height, 0.5f), 0.4f, boxSize: new Vector3(0.2f, 0.2f, 2f), rotation: Quaternion.Euler(90f, 0f, 0f));
+            var turned = MakeWeb(new Vector3(30f, 0f, 0f));
+            Frames(1);
+            Assert.Equal(expected, turned.GetNodeStaticState(5).maxFill, 3);
         }
 
         [Fact]

@@ -86,7 +86,7 @@ namespace Brivatia
         {
             Vector3 from = context.sedimentWebToSculptor.MultiplyPoint(input.localPosition);
 
-            var ray = new Ray(from, context.sedimentWebTransform.up);
+            var ray = new Ray(from, context.sedimentWebToSculptor.MultiplyVector(Vector3.up));
 
             if (Mathf.Sqrt(falloffBounds.SqrDistance(from)) <= falloffDistance)
             {
@@ -167,13 +167,13 @@ namespace Brivatia
                 {
                     // we Use a far away point to fully saturate the distnace we need to saturate
                     // So we dont have different heights based on how far points are away from the input
-                    farInnerPos = ray.origin - transform.TransformVector(ray.direction * aInner);
+                    farInnerPos = ray.origin - ray.direction * aInner;
                 }
 
                 if (outerHit > 0)
                 {
                     // same thing, but for outer, so we can create a falloff from this position.
-                    farOuterPos = ray.origin - transform.TransformVector(ray.direction * aOuter);
+                    farOuterPos = ray.origin - ray.direction * aOuter;
                 }
 
                 var targetNodeWorldPosition = farInnerPos;
