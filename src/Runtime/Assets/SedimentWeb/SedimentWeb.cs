@@ -492,8 +492,8 @@ namespace Brivatia {
                 var downIndex            = SedimentWeb.GridPositionToIndex(downGridPosition, gridExtents);
                 var leftIndex            = SedimentWeb.GridPositionToIndex(leftGridPosition, gridExtents);
                 var rightIndex           = SedimentWeb.GridPositionToIndex(rightGridPosition, gridExtents);
-                var isEdgeX              = (state.gridPosition.x < 0 ? 0 : 1) + (state.gridPosition.x < gridExtents.x ? 1 : 0);
-                var isEdgeY              = (state.gridPosition.y < 0 ? 0 : 1) + (state.gridPosition.y < gridExtents.y ? 1 : 0);
+                var isEdgeX              = (state.gridPosition.x <= 0 ? 0 : 1) + (state.gridPosition.x < gridExtents.x - 1 ? 1 : 0);
+                var isEdgeY              = (state.gridPosition.y <= 0 ? 0 : 1) + (state.gridPosition.y < gridExtents.y - 1 ? 1 : 0);
                 var numDirectionsToEvalFor = isEdgeX + isEdgeY;
                 var upNode               = upIndex    >= 0 ? webNodes[upIndex]    : node;
                 var downNode             = downIndex  >= 0 ? webNodes[downIndex]  : node;
@@ -527,10 +527,10 @@ namespace Brivatia {
                     var lightToNode  = state.localPosition - spotlightInfo.lightOrigin;
                     float lightToNodeDistanceSq = lightToNode.sqrMagnitude;
                     var collisionPoint = lightToNodeRaycastHits[index];
-                    var lightCollisionDistSq = collisionPoint.distance * collisionPoint.distance;
+                    var lightCollisionGap = Mathf.Max(0f, Mathf.Sqrt(lightToNodeDistanceSq) - collisionPoint.distance);
                 
                     // Fail out if a collision was detected prior to the light reaching the voxel
-                    bool hitScenery = collisionPoint.distance > 0f && lightToNodeDistanceSq - lightCollisionDistSq > recedeBehindCollisionDistanceSq;
+                    bool hitScenery = collisionPoint.distance > 0f && lightCollisionGap * lightCollisionGap > recedeBehindCollisionDistanceSq;
                 
                     // See if the light distance would reach the grid point
                     bool withinLightDistance = lightToNodeDistanceSq < spotlightInfo.maxDistanceSq;
@@ -703,6 +703,7 @@ namespace Brivatia {
 
             if (Application.isPlaying)
             {
+                if (debugMesh != null) Destroy(debugMesh);
                 debugMesh = GenerateDebugMesh();
             }
             
