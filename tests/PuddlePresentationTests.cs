@@ -135,9 +135,12 @@ namespace Brivatia.Tests
             CameraAbove();
             var puddle = MakePuddle(p => p.startFilled = true);
             Assert.All(StateUVs(puddle), uv => Assert.Equal(1f, uv.x));
+            var dataTexture = Field<RenderTexture>(puddle, "dataTexture");
+            var compute = Field<ComputeShader>(puddle, "instanceTransformsCompute");
 
             Frames(1); // the new transform revalidates the puddle, then the camera renders
             Assert.All(StateUVs(puddle), uv => Assert.Equal(1f, uv.x));
+            Assert.True(dataTexture == null && compute == null); // the refresh destroyed what it replaced
             Assert.Equal(Time.time, Field<MaterialPropertyBlock>(puddle, "instanceMaterialProps").GetFloat("_PuddleTime"));
 
             Play(); // the edit-mode puddle is enabled again in play mode

@@ -2262,6 +2262,7 @@ namespace Brivatia
         {
             if (sdfFromTexture != null) { sdfFromTexture.Dispose(); sdfFromTexture = null; }
             if (dataTexture != null) { dataTexture.Release(); SedimentUtil.DestroyObjectAppropriately(dataTexture); dataTexture = null; }
+            if (dataTextureCommands != null) { dataTextureCommands.Release(); dataTextureCommands = null; }
         }
 
         void SetupMaterialProps()
@@ -2316,6 +2317,7 @@ namespace Brivatia
         void DisposeDepthTexture()
         {
             if (depthRenderTexture != null) { depthRenderTexture.Release(); SedimentUtil.DestroyObjectAppropriately(depthRenderTexture); depthRenderTexture = null; }
+            if (!isBaked && depthTexture2D != null) { SedimentUtil.DestroyObjectAppropriately(depthTexture2D); depthTexture2D = null; }
         }
 
         void SetupDepthCapture()
@@ -2408,6 +2410,9 @@ namespace Brivatia
 
         void OnRefreshRenderer()
         {
+            DisposeDepthTexture();
+            DisposeRenderTextures();
+            DisposeInstanceData();
             SelectRendererResources();
             SetupRenderTextures();
             SetupDepthTexture();
