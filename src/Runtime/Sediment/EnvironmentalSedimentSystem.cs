@@ -331,7 +331,7 @@ namespace Brivatia
 							lastQueryPuddleJobHandle = sedimentPuddle.ScheduleAsyncShapeQuery(query.queryInput, resultsContainer, lastQueryPuddleJobHandle);
 
 							queryPuddleJobDependencies.Add(lastQueryPuddleJobHandle);
-							queryPuddleJobListenerIds.Add(query.uniqueId);
+							if (!queryPuddleJobListenerIds.Contains(query.uniqueId)) queryPuddleJobListenerIds.Add(query.uniqueId);
 						}
 					}
 				}

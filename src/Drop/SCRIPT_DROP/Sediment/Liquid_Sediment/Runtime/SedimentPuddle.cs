@@ -766,7 +766,7 @@ namespace Brivatia
                     var ds2 = dynamicStates[hs.y];
                     var ds3 = dynamicStates[hs.z];
 
-                    if (math.any(AreNodesFrozen(new float3(ds1.frozenAmount, ds2.frozenAmount, ds3.frozenAmount))))
+                    if (math.all(AreNodesFrozen(new float3(ds1.frozenAmount, ds2.frozenAmount, ds3.frozenAmount))))
                     {
                         fullyFrozenTrianglesList.AddNoResize(triangleIndex);
                     }
@@ -2583,7 +2583,7 @@ namespace Brivatia
                 instanceMaterialProps.SetMatrix(prop_WorldToLocal, transform.worldToLocalMatrix);
                 instanceMaterialProps.SetFloat(prop_PuddleTime, Time.time);
                 UpdateGlowGradient(gradientController);
-                Graphics.DrawMeshInstancedIndirect(selectedInstanceMesh, 0, selectedInstanceMaterial, worldBounds, argsBuffer, 0, instanceMaterialProps, shadowCastingMode, receiveShadows, renderLayer, camera);
+                Graphics.DrawMeshInstancedIndirect(selectedInstanceMesh, 0, selectedInstanceMaterial, Bounding.LocalToWorldBounds(transform.localToWorldMatrix, localBounds), argsBuffer, 0, instanceMaterialProps, shadowCastingMode, receiveShadows, renderLayer, camera);
             }
         }
 
@@ -3397,6 +3397,10 @@ namespace Brivatia
             if (liquidParticleEmitParamsList.IsCreated) liquidParticleEmitParamsList.Dispose();
             dataTextureReadbackRequest.WaitForCompletion();
             if (particleSpawnDataArray.IsCreated) particleSpawnDataArray.Dispose();
+            if (instantiatedLiquidAmbientParticles) { Destroy(instantiatedLiquidAmbientParticles.gameObject); instantiatedLiquidAmbientParticles = null; }
+            if (instantiatedFrozenAmbientParticles) { Destroy(instantiatedFrozenAmbientParticles.gameObject); instantiatedFrozenAmbientParticles = null; }
+            if (instantiatedMeltingParticles) { Destroy(instantiatedMeltingParticles.gameObject); instantiatedMeltingParticles = null; }
+            if (instantiatedFreezeParticles) { Destroy(instantiatedFreezeParticles.gameObject); instantiatedFreezeParticles = null; }
         }
 
         public enum ParticleEmitMode
