@@ -422,9 +422,10 @@ namespace Brivatia
 					cacheFillChangesJob.fillChangeCache = puddleNodesDelayLineFillChangeCache;
 
 					// At most one entry per puddle node is added each frame, however short the frames are
-					if (puddleNodesDelayLine.Capacity < puddleNodesDelayLine.Count() + puddle.simulationNodeCount)
+					int delayLineCapacityNeeded = puddleNodesDelayLine.Count() + puddle.simulationNodeCount;
+					if (puddleNodesDelayLine.Capacity < delayLineCapacityNeeded)
 					{
-						puddleNodesDelayLine.Capacity = puddleNodesDelayLine.Count() + puddle.simulationNodeCount;
+						puddleNodesDelayLine.Capacity = delayLineCapacityNeeded;
 					}
 
 					enqueueCachedFillChangesJob.cachedFillChanges = puddleNodesDelayLineFillChangeCache;
