@@ -1,771 +1,885 @@
-using UnityEngine;
 using System;
 using System.Collections.Generic;
-using Unity.Mathematics;
-using UnityEngine.Assertions;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using DelaunatorSharp;
 using Unity.Burst;
-using Unity.Burst.Intrinsics;
 using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs;
-using UnityEngine.Jobs;
-using UnityEngine.Profiling;
+using Unity.Mathematics;
+using Unity.Profiling;
+using UnityEngine;
 using UnityEngine.Pool;
-using static Unity.Mathematics.math;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.RenderGraphModule;
+using UnityEngine.Serialization;
 
 namespace Brivatia
 {
-	public partial class SedimentChunk : MonoBehaviour, ITransformChangeListener
-	{
-		// This method takes the maintained grid of root nodes and updates the corresponding octree with new data.
-		void RefreshCollision()
-		{
-			if (collisionOctree.isCreated)
-			{
-				// This code sets up initial coordinates, visiting each depth of the octree and partitioning the nodes into groups of 8.
-				// When there is an odd node size the minimum node (with the origin) will be the one to receive the extra unit of bias.
-				int3 parentChildSize = gridExtents;
-				int3 parentMaxNodePos = gridExtents - new int3(1, 1, 1);
-				int3 parentOrigin = int3.zero;
-				for (int depth = 0; depth <= octreeDepth; depth++) {
-					int nodeCountAtDepth = NativeOctree<OctreeNode>.NodeCountAtDepth(depth);
-					int nodeStartAtDepth = NativeOctree<OctreeNode>.StartingNodeIndexAtDepth(depth);
-					int nodeEndAtDepthPlusOne = nodeStartAtDepth + nodeCountAtDepth; // exclusive (exclusive range is advantageous when interacting with system libraries)
-					for (int nodeIndex = nodeStartAtDepth; nodeIndex < nodeEndAtDepthPlusOne; nodeIndex++) {
-						NativeArray<OctreeNode> nodes = collisionOctree.octreeNodes;
-						int nodeParentIndex = collisionOctree.GetNodeParentIndex(nodeIndex);
-						if (nodeParentIndex >= 0) { // The root node has no parent and uses the initial origin and max node position.
-							OctreeNode parentNode = nodes[nodeParentIndex];
-							parentOrigin = parentNode.origin;
-							parentChildSize = (int3)ceil((float3)parentNode.size / new float3(2f)) - new int3(1, 1, 1);
-							parentMaxNodePos = parentNode.maxNodePos;
-						}
-
-						int3 nodeGridCoords = collisionOctree.GetGridCoordForNode(nodeIndex);
-						int3 nodeCellIndex = nodeGridCoords % new int3(2); // Each node is an octree at [depth - 1]
-
-						int3 su3Origin = parentOrigin + parentChildSize * nodeCellIndex + nodeCellIndex;
-						int3 su3MaxNodePos = min(su3Origin + parentChildSize, parentMaxNodePos);
-						int3 su3Size = (su3MaxNodePos - su3Origin) + new int3(1, 1, 1);
-
-						nodes[nodeIndex] = new OctreeNode {
-							origin = su3Origin,
-							size = su3Size,
-							minNodePos = su3Origin,
-							maxNodePos = su3MaxNodePos,
-						};
-					}
-				}
-			}
-		}
-
-		void ValidateCollision()
-		{
-			// Only fool with the collider objects after this component has completed its own initialization.
-			if (collisionGameObject != null && boxColliders != null && boxColliders.Count != maxColliderCount) {
-
-				// If the desired collider count has been reduced below what we have, cleanup the extraneous ones.
-				if (maxColliderCount < boxColliders.Count) {
-					for (int i = boxColliders.Count; i > maxColliderCount; i--) {
-						var collider = boxColliders[i - 1];
-						if (Application.IsPlaying(collider)) {
-							Destroy(collider);
-						}
-						boxColliders.Remove(collider);
-					}
-					boxColliders.Capacity = maxColliderCount;
-				}
-				// Otherwise if the desired collider count has been increased, create more to match the count.
-				else {
-					for (int i = boxColliders.Count; i < maxColliderCount; i++) {
-						var collider = collisionGameObject.AddComponent<BoxCollider>();
-						collider.enabled = false;
-						boxColliders.Add(collider);
-					}
-				}
-			}
-
-			// Validate newly introduced fields
-			octreeDepth = math.max(0, octreeDepth);
-			maxColliderCount = math.max(maxColliderCount, octreeLeafNodeCount);
-			colliderExtraSize = math.max(new float3(1f), colliderExtraSize);
-		}
-
-		void OnDrawGizmosSelected()
-		{
-		}
-
-		void SetupDebugRender() { }
-		void TearDownDebugRender() { }
-
-		void ResizeDebugRender() { }
-
-		void RefreshDebugRender() { }
-
-		JobHandle ScheduleDebugRendererUpdateJobs(JobHandle dependency) { return dependency; }
-
-		void OnDebugRendererUpdateJobsCompleted() { }
-
-		void EnableDebugRender() { }
-
-		void DisableDebugRender() { }
-
-		void DebugCameraBeginsRendering(UnityEngine.Rendering.ScriptableRenderContext renderContext,  Camera camera)
-		{
-			DebugRender(camera);
-		}
-
-		internal void DebugRender(Camera camera = null)
-		{
-		}
-	}
-
-	// Query
-	partial class SedimentChunk
-	{
-		public QueryResult selfQueryResult => _selfQueryResult;
-		public bool doesSelfQueryDuringUpdate => querySelfDuringUpdate;
-
-		void SetupSelfQuery()
-		{
-			if (Application.isPlaying && querySelfDuringUpdate) {
-				selfQueryJobResultContainers.Dispose();
-				selfQueryJobResultContainers.Allocate(Allocator.Persistent);
-			}
-		}
-
-		void TearDownSelfQuery()
-		{
-			selfQueryJobResultContainers.Dispose();
-		}
-
-		void ValidateSelfQuery()
-		{
-			if (Application.isPlaying && isActiveAndEnabled) {
-				if (querySelfDuringUpdate && !selfQueryJobResultContainers.isCreated) {
-					selfQueryJobResultContainers.Dispose();
-					selfQueryJobResultContainers.Allocate(Allocator.Persistent);
-				} else if (!querySelfDuringUpdate && selfQueryJobResultContainers.isCreated) {
-					selfQueryJobResultContainers.Dispose();
-				}
-			}
-		}
-
-		JobHandle ScheduleSelfQueryJobs(JobHandle dependency)
-		{
-			if (selfQueryJobResultContainers.isCreated) {
-				selfQueryJobResultContainers.Reset();
-				var obb = new QueryObb {
-					center = localBounds.center,
-					rotation = quaternion.identity,
-					extents = localBounds.extents
-				};
-				var job = ScheduleQueryJob(obb, dependency, selfQueryJobResultContainers, out selfQueryRegionFillJob, volatileDynamicStateContainer);
-				return job;
-			} else {
-				return dependency;
-			}
-		}
-
-		void OnSelfQueryJobsCompleted()
-		{
-			if (selfQueryJobResultContainers.isCreated) {
-				_selfQueryResult = FillOutQueryResult(selfQueryRegionFillJob);
-			}
-		}
-
-		/// Calculates the grid coordinates nearest to the provided (obb) volume.
-		public static QueryGridVolume CalculateQueryGridVolume(QueryObb queryLocalObb, float edgeLength, int3 gridSize)
-		{
-			float3 centerOffset = default;
-			float3 queryWorldObbExtents = default;
-			Bounding.LocalToWorldBounds(
-				queryLocalObb.rotation,
-				queryLocalObb.center,
-				queryLocalObb.extents,
-				ref centerOffset, ref queryWorldObbExtents
-			);
-
-			float3 edgeLengthVector = new float3(edgeLength);
-
-			float3 queryOriginToCenter = queryLocalObb.center - queryWorldObbExtents;
-			// Terminate at start boundary
-			float3 startedGridCoordsExact = (queryOriginToCenter / edgeLengthVector);
-			int3 origin = max((int3)startedGridCoordsExact, int3.zero);
-			// Terminate at end boundary
-			float3 endedGridCoordsExact = (queryWorldObbExtents * 2f + queryOriginToCenter) / edgeLengthVector - origin;
-
-			return new QueryGridVolume {
-				origin = origin,
-				// Only take up space up to the end
-				size = min((int3)ceil(endedGridCoordsExact), gridSize),
-			};
-		}
-
-		public QueryObb ConvertWorldQueryObbToLocal(QueryObb worldQueryObb)
-		{
-			return new QueryObb {
-				rotation = mul(inverse(transform.rotation), worldQueryObb.rotation),
-				center = transform.InverseTransformPoint(worldQueryObb.center),
-				extents = worldQueryObb.extents
-			};
-		}
-
-		QueryGridVolume CalculateQueryGridVolume(QueryObb queryLocalObb)
-		{
-			return CalculateQueryGridVolume(queryLocalObb, edgeLength, gridExtents);
-		}
-
-		internal static QueryResult FillOutQueryResult(QueryRegionFillJob queryJob)
-		{
-			var queryResult = new QueryResult {
-				nodesWithCapacityCount = queryJob.nodesWithCapacityAccumulator.value,
-				nodesWithFillCount = queryJob.nodesWithFillAccumulator.value,
-			};
-
-			queryResult.nodesWithAnyFillProportion = 0f;
-			if (queryResult.nodesWithCapacityCount > 0) {
-				queryResult.nodesWithAnyFillProportion = saturate((float)queryJob.nodesWithFillAccumulator.value / (float)queryJob.nodesWithCapacityAccumulator.value);
-			}
-
-			return queryResult;
-		}
-
-		/// Note: This is a synchronous and allocating call. You probably want
-		/// to use the ScheduleQueryJob variant.
-		/// The boundary volume is specified by a shape called an OBB, which stands for "Oriented Bounding Box",
-		/// given in the local space of this chunk.
-		public void QueryFill(QueryObb queryLocalObb, out QueryResult result)
-		{
-			var queryGridVolume = CalculateQueryGridVolume(queryLocalObb);
-			int nodeCount = queryGridVolume.nodeCount;
-
-			// Initialize struct fields with the current settings on the chunk, which should stay fixed.
-			queryRegionFillJob.nodeStaticStates = nodeStaticStates;
-			queryRegionFillJob.nodeSculptorStates = nodeSculptorStatesDoubleBuffer.activeBuffer;
-			queryRegionFillJob.nodeDynamicStates = activeDynamicStateContainer;
-			queryRegionFillJob.gridExtents = gridExtents;
-			queryRegionFillJob.queryVolume = queryGridVolume;
-			queryRegionFillJob.useQueryObb = true;
-			queryRegionFillJob.queryObb = queryLocalObb;
-			queryRegionFillJob.nodesWithCapacityAccumulator = new NativeAccumulatorInt(allocator: Allocator.TempJob);
-			queryRegionFillJob.nodesWithFillAccumulator = new NativeAccumulatorInt(allocator: Allocator.TempJob);
-
-			JobHandle job;
-			job = queryRegionFillJob.Schedule(arrayLength: nodeCount, innerloopBatchCount: 16);
-			job.Complete();
-
-			result = FillOutQueryResult(queryRegionFillJob);
-
-			queryRegionFillJob.nodesWithFillAccumulator.Dispose();
-			queryRegionFillJob.nodesWithCapacityAccumulator.Dispose();
-		}
-
-		/// Note: This is a synchronous and allocating call. You probably want
-		/// to use the ScheduleQueryJob variant.
-		/// Queries the nodes inside the supplied grid volume, without an obb.
-		public void QueryFill(QueryGridVolume queryVolume, out QueryResult result)
-		{
-			// Initialize struct fields with the current settings on the chunk, which should stay fixed.
-			int nodeCount = queryVolume.size.x * queryVolume.size.y * queryVolume.size.z;
-			queryRegionFillJob.nodeStaticStates = nodeStaticStates;
-			queryRegionFillJob.nodeSculptorStates = nodeSculptorStatesDoubleBuffer.activeBuffer;
-			queryRegionFillJob.nodeDynamicStates = activeDynamicStateContainer;
-			queryRegionFillJob.gridExtents = gridExtents;
-			queryRegionFillJob.queryVolume = queryVolume;
-			queryRegionFillJob.useQueryObb = false;
-			queryRegionFillJob.nodesWithCapacityAccumulator = new NativeAccumulatorInt(allocator: Allocator.TempJob);
-			queryRegionFillJob.nodesWithFillAccumulator = new NativeAccumulatorInt(allocator: Allocator.TempJob);
-
-			JobHandle job;
-			job = queryRegionFillJob.Schedule(arrayLength: nodeCount, innerloopBatchCount: 16);
-			job.Complete();
-
-			result = FillOutQueryResult(queryRegionFillJob);
-
-			queryRegionFillJob.nodesWithFillAccumulator.Dispose();
-			queryRegionFillJob.nodesWithCapacityAccumulator.Dispose();
-		}
-
-		internal JobHandle ScheduleQueryJob(QueryObb queryObb, JobHandle dependency, out QueryRegionFillJob queryJob)
-		{
-			QueryJobResultContainers queryJobResultContainers = new();
-			queryJobResultContainers.Allocate(Allocator.TempJob);
-
-			return ScheduleQueryJob(queryObb, dependency, queryJobResultContainers, out queryJob);
-		}
-
-		internal JobHandle ScheduleQueryJob(QueryObb queryObb, JobHandle dependency, QueryJobResultContainers queryResultContainers, out QueryRegionFillJob queryJob, NativeArray<NodeDynamicState> nodeDynamicStates = default)
-		{
-			// Calculate the grid volume covered by the query obb.
-			QueryGridVolume queryGridVolume = CalculateQueryGridVolume(queryObb);
-			int nodeCount = queryGridVolume.nodeCount;
-
-			// Initialize struct members
-			queryJob = new QueryRegionFillJob {
-				gridExtents = gridExtents,
-				nodeDynamicStates = nodeDynamicStates.IsCreated ? nodeDynamicStates : activeDynamicStateContainer,
-				nodeSculptorStates = nodeSculptorStatesDoubleBuffer.activeBuffer,
-				nodeStaticStates = nodeStaticStates,
-				queryObb = queryObb,
-				queryVolume = queryGridVolume,
-				useQueryObb = true,
-				nodesWithCapacityAccumulator = queryResultContainers.nodesWithCapacityAccumulator,
-				nodesWithFillAccumulator = queryResultContainers.nodesWithFillAccumulator,
-			};
-
-			var jobHandle = queryJob.Schedule(nodeCount, 16, dependency);
-			return jobHandle;
-		}
-	}
-
-	// Rendering
-	partial class SedimentChunk
-	{
-		int3 textureSize => gridExtents + new int3(2, 2, 2);
-		int texelCount => textureSize.x * textureSize.y * textureSize.z;
-
-		int3 blocks {
-			get {
-				if (cmin(meshSize) <= 0f) {
-					return new int3(1, 1, 1);
-				}
-
-				var scaledMeshSize = (float3)(meshSize * uniformMeshScale);
-				return max(
-					new int3(round(new float3(gridExtents) * edgeLength / scaledMeshSize)),
-					new int3(1, 1, 1)
-				);
-			}
-		}
-
-		float3 instanceSize => (new float3(gridExtents) * edgeLength) / (float3)blocks;
-
-		bool visualsAreValid => selectedInstanceMaterial != null && selectedInstanceMeshData != null;
-
-		float evalWobbleAmplitude
-		{
-			get
-			{
-				if (unmeltable) {
-					return 0;
-				}
-
-				return wobbleAmplitude;
-			}
-		}
-
-		float evalMeltSinkAmount
-		{
-			get
-			{
-				if (unmeltable || hasRealityMeltingObjects) {
-					return 0f;
-				}
-
-				return meltSinkAmount;
-			}
-		}
-
-		bool evalLimitMeshDetail
-		{
-			get
-			{
-				if (unmeltable) {
-					return true;
-				}
-
-				return limitMeshDetail;
-			}
-		}
-
-		float realityMeltScale
-		{
-			get
-			{
-				if (unmeltable) {
-					return 1f;
-				}
-
-				if (!enableRealityMeltScaleOverride) {
-					return 1f;
-				}
-
-				return overrideRealityMeltScale;
-			}
-		}
-
-		bool hasRealityMeltingObjects => hasRealityMeltingMeshes || hasRealityMeltingSkinnedMeshes;
-
-		internal FillDataTextureState currentFillDataTextureState => fillDataTextureState;
-
-		float maxMeltGlowDistance
-		{
-			get
-			{
-				if (meltGlowAxis != null) {
-					return 4f;
-				}
-
-				if (enableMeltGlowDistanceOverride) {
-					return meltGlowDistanceOverride;
-				}
-
-				return SedimentSettings.instance.sedimentChunkMeltGlowDistance;
-			}
-		}
-
-		float maxRegrowGlowDistance
-		{
-			get
-			{
-				if (unmeltable && hasRealityMeltingObjects) {
-					return 1.5f;
-				}
-
-				return maxMeltGlowDistance;
-			}
-		}
-
-		static ComputeShader CreateProcessFillDataTextureCompute()
-		{
-			if (s_SedimentChunkProcessTextureCs == null) {
-				StaticInitSedimentChunkRenderer();
-			}
-
-			var compute = Instantiate(s_SedimentChunkProcessTextureCs);
-
-			return compute;
-		}
-
-		static ComputeShader CreateSedimentChunkTransformsCompute()
-		{
-			if (s_SedimentChunkTransformsCs == null) {
-				StaticInitSedimentChunkRenderer();
-			}
-
-			return Instantiate(s_SedimentChunkTransformsCs);
-		}
-
-		static ComputeShader CreateSedimentChunkFragmentTransformsCompute()
-		{
-			if (s_SedimentChunkFragmentTransformsCs == null) {
-				StaticInitSedimentChunkRenderer();
-			}
-
-			return Instantiate(s_SedimentChunkFragmentTransformsCs);
-		}
-
-		static void DestroyPooledRenderComputeShader(ComputeShader computeShader)
-		{
-			if (computeShader) {
-				SedimentUtil.DestroyObjectAppropriately(computeShader);
-			}
-		}
-
-		static ComputeShader GetProcessFillDataTextureComputeShaderFromPool()
-		{
-			if (Application.isPlaying) {
-				return s_SedimentChunkProcessTextureComputePool.Get();
-			} else {
-				return CreateProcessFillDataTextureCompute();
-			}
-		}
-
-		static ComputeShader GetSedimentChunkTransformsComputeShaderFromPool()
-		{
-			if (Application.isPlaying) {
-				return s_SedimentChunkTransformsComputePool.Get();
-			} else {
-				return CreateSedimentChunkTransformsCompute();
-			}
-		}
-
-		static ComputeShader GetSedimentChunkFragmentTransformsComputeShaderFromPool()
-		{
-			if (Application.isPlaying) {
-				return s_SedimentChunkFragmentTransformsComputePool.Get();
-			} else {
-				return CreateSedimentChunkFragmentTransformsCompute();
-			}
-		}
-
-		static void ClearPools()
-		{
-			s_SedimentChunkFragmentTransformsComputePool.Clear();
-			s_SedimentChunkTransformsComputePool.Clear();
-			s_SedimentChunkProcessTextureComputePool.Clear();
-		}
-
-		[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterAssembliesLoaded)]
-		static void StaticInitSedimentChunkRenderer()
-		{
-			SedimentLayer = LayerMask.NameToLayer("Sediment");
-
-			var ProcessTextureCsInitialCapacity = 512;
-			var ProcessTextureCsMaxSize = 2048;
-
-			// Setup computes
-			s_SedimentChunkProcessTextureCs = Resources.Load<ComputeShader>("SedimentChunkProcessTexture");
-			s_SedimentChunkProcessTextureComputePool = new ObjectPool<ComputeShader>(
-				CreateProcessFillDataTextureCompute,
-				null,
-				null,
-				DestroyPooledRenderComputeShader,
-				true,
-				ProcessTextureCsInitialCapacity, ProcessTextureCsMaxSize
-			);
-
-			s_SedimentChunkTransformsCs = Resources.Load<ComputeShader>("SedimentChunkTransforms");
-			s_SedimentChunkTransformsComputePool = new ObjectPool<ComputeShader>(
-				CreateSedimentChunkTransformsCompute,
-				null,
-				null,
-				DestroyPooledRenderComputeShader,
-				true,
-				ProcessTextureCsInitialCapacity, ProcessTextureCsMaxSize
-			);
-
-			s_SedimentChunkFragmentTransformsCs = Resources.Load<ComputeShader>("SedimentChunkFragmentTransforms");
-			s_SedimentChunkFragmentTransformsComputePool = new ObjectPool<ComputeShader>(
-				() => Instantiate(s_SedimentChunkFragmentTransformsCs),
-				null,
-				null,
-				DestroyPooledRenderComputeShader,
-				true,
-				ProcessTextureCsInitialCapacity, ProcessTextureCsMaxSize
-			);
-		}
-
-		[BurstCompile]
-		static int TextureIndexToNodeIndex(int index, int3 gridExtents)
-		{
-			// Decode 3D grid position
-			var gridPosition = Grid.IndexToGridPosition(index, gridExtents + new int3(2, 2, 2)) - 1;
-
-			// Convert back to linear node index
-			var nodeIndex = Grid.GridPositionToIndex(gridPosition, gridExtents);
-
-			return nodeIndex;
-		}
-
-		[BurstCompile]
-		static int TextureIndexToNearestValidNodeCoord(int index, int3 gridExtents, out bool isBorder)
-		{
-			// Decode 3D grid position
-			var gridPosition = Grid.IndexToGridPosition(index, gridExtents + new int3(2, 2, 2)) - 1;
-
-			// Clamp position into the valid node coordinates
-			var edgeClamped = clamp(
-				gridPosition,
-				new int3(0, 0, 0),
-				gridExtents - new int3(1, 1, 1)
-			);
-
-			isBorder = any(gridPosition != edgeClamped);
-			var nodeIndex = Grid.GridPositionToIndex(edgeClamped, gridExtents);
-			return nodeIndex;
-		}
-
-		[BurstCompile]
-		static float GridDistanceToWorldDistance(float distance, float edgeLength)
-		{
-			distance -= 0.5f;
-			distance *= edgeLength;
-			return distance;
-		}
-
-		[BurstCompile]
-		static float WorldDistanceToGridDistance(float distance, float edgeLength)
-		{
-			distance /= edgeLength;
-			distance += 0.5f;
-			return distance;
-		}
-
-		[BurstCompile]
-		static ushort PackFillDistance(float distance)
-		{
-			var maxSed = 8f;
-			distance /= maxSed;
-			distance += 0.5f;
-			distance = saturate(distance);
-			return (ushort)(distance * 0xffff);
-		}
-
-		[BurstCompile]
-		static Color32 PackSculptorStyle(NodeSculptorState nodeSculptorState)
-		{
-			return new Color32(
-				Packing.PackFloat2ToByte(
-					new float2(
-						(float)nodeSculptorState.spinStyle,
-						(float)nodeSculptorState.scaleStyle
-					)
-				),
-				Packing.PackFloat2ToByte(
-					new float2(
-						(float)nodeSculptorState.shrinkStyle,
-						0f
-					)
-				),
-				0,
-				0
-			);
-		}
-
-		void SetupVisualsDataTextures()
-		{
-			using var setupProfilerSample = s_SetupVisualsDataTexturesPerfMarker.Auto();
-
-			// Create buffers
-			{
-				sourceFillDataTexture = new Texture3D(textureSize.x, textureSize.y, textureSize.z, TextureFormat.RGBA64, false);
-				sourceFillDataTexture.name = gameObject.name + s_SourceFillDataTextureSuffix;
-				sourceFillDataTexture.wrapMode = TextureWrapMode.Clamp;
-
-				var texDescriptor = new RenderTextureDescriptor(textureSize.x, textureSize.y, RenderTextureFormat.ARGB64, 0);
-				texDescriptor.dimension = UnityEngine.Rendering.TextureDimension.Tex3D;
-				texDescriptor.volumeDepth = textureSize.z;
-				texDescriptor.enableRandomWrite = true;
-
-				fillDataTexture = new RenderTexture(texDescriptor);
-				fillDataTexture.name = gameObject.name + s_FillDataTextureSuffix;
-
-				// Create tex descriptor for processing passes
-				var extendedRangeTexDescriptor = new RenderTextureDescriptor(textureSize.x, textureSize.y, RenderTextureFormat.RInt, 0);
-				extendedRangeTexDescriptor.dimension = UnityEngine.Rendering.TextureDimension.Tex3D;
-				extendedRangeTexDescriptor.volumeDepth = textureSize.z;
-				extendedRangeTexDescriptor.enableRandomWrite = true;
-
-				fillDataProcessXYTexture = new RenderTexture(extendedRangeTexDescriptor);
-				fillDataProcessXYTexture.name = gameObject.name + s_FillDataProcessXYTextureSuffix;
-
-				fillDataProcessZWTexture = new RenderTexture(extendedRangeTexDescriptor);
-				fillDataProcessZWTexture.name = gameObject.name + s_FillDataProcessZWTextureSuffix;
-
-				// Create style buffers
-				styleDataTexture = new Texture3D(textureSize.x, textureSize.y, textureSize.z, TextureFormat.RGBA32, false);
-				styleDataTexture.name = gameObject.name + s_StyleDataTextureSuffix;
-				styleDataTexture.wrapMode = TextureWrapMode.Clamp;
-			}
-
-			// Load common convenience data
-			noiseTexture = Resources.Load<Texture3D>("SimplexTile3D");
-
-			// Setup computes
-			{
-				processFillDataTextureCompute = GetProcessFillDataTextureComputeShaderFromPool();
-				processFillDataTextureCompute.name = gameObject.name + s_processFillDataTextureComputeSuffix;
-				processFillDataTextureCompute.SetFloat("_SdfDistanceScale", 8f);
-				processFillDataTextureCompute.SetFloat("_EdgeLength", edgeLength);
-				processFillDataTextureCompute.SetVector(prop_AdjustSource, Vector4.zero);
-				processFillDataTextureCompute.SetVector(prop_AdjustLastResult, Vector4.zero);
-				processFillDataTextureCompute.SetTexture(0, "_SourceTexture", sourceFillDataTexture);
-				processFillDataTextureCompute.SetTexture(1, "_SourceTexture", sourceFillDataTexture);
-				processFillDataTextureCompute.SetTexture(0, "_ProcessXYTexture", fillDataProcessXYTexture);
-				processFillDataTextureCompute.SetTexture(1, "_ProcessXYTexture", fillDataProcessXYTexture);
-				processFillDataTextureCompute.SetTexture(0, "_ProcessZWTexture", fillDataProcessZWTexture);
-				processFillDataTextureCompute.SetTexture(1, "_ProcessZWTexture", fillDataProcessZWTexture);
-				processFillDataTextureCompute.SetTexture(0, "_ResultTexture", fillDataTexture);
-				processFillDataTextureCompute.SetTexture(1, "_ResultTexture", fillDataTexture);
-				processFillDataTextureCompute.SetVector("_ResultTextureSize", new Vector3(fillDataTexture.width, fillDataTexture.height, fillDataTexture.volumeDepth));
-			} 
-
-			// Initialize transition state
-			elapsedSinceLastPropagate = 0;
-			lastPropagateTime = Time.time;
-
-			// Calculate processing dispatch thread group dimensions.
-			float3 compactnessFactor = new float3(8, 8, 8);
-			processFillDataTextureComputeThreadGroups = Vector3Int.CeilToInt((float3)textureSize / compactnessFactor);
-
-			// Calculate propagation count
-			propagationSteps = (int)ceil(length((float3)textureSize));
-
-			// Calculate the full matrix to calculate "data" UVs for, from an input world position.
-			localToDataMatrix
-				= Matrix4x4.Scale(1f / (float3)textureSize)
-				* Matrix4x4.Translate(Vector3.one)
-				* Matrix4x4.Scale(1f / (float3)edgeLength);
-		}
-
-		void TearDownVisualsDataTextures()
-		{
-			// Return the compute shaders to the pool if we got one before.
-			if (processFillDataTextureCompute) {
-				s_SedimentChunkProcessTextureComputePool.Release(processFillDataTextureCompute);
-				processFillDataTextureCompute = null;
-			}
-
-			if (styleDataTexture != null) {
-				SedimentUtil.DestroyObjectAppropriately(styleDataTexture);
-				styleDataTexture = null;
-			}
-
-			if (sourceFillDataTexture != null) {
-				SedimentUtil.DestroyObjectAppropriately(sourceFillDataTexture);
-				sourceFillDataTexture = null;
-			}
-
-			if (fillDataTexture) {
-				fillDataTexture.Release();
-				SedimentUtil.DestroyObjectAppropriately(fillDataTexture);
-				fillDataTexture = null;
-			}
-
-			if (fillDataProcessXYTexture) {
-				fillDataProcessXYTexture.Release();
-				SedimentUtil.DestroyObjectAppropriately(fillDataProcessXYTexture);
-				fillDataProcessXYTexture = null;
-			}
-
-			if (fillDataProcessZWTexture) {
-				fillDataProcessZWTexture.Release();
-				SedimentUtil.DestroyObjectAppropriately(fillDataProcessZWTexture);
-				fillDataProcessZWTexture = null;
-			}
-		}
-
-		void ResetVisualsDataTextures()
-		{
-			// Reset data textures
-			resetDataTexturesJob.gridExtents = gridExtents;
-			resetDataTexturesJob.styleDataTexture = styleDataTexture.GetPixelData<Color32>(0);
-			resetDataTexturesJob.sourceFillDataTexture = sourceFillDataTexture.GetPixelData<v64>(0);
-			resetDataTexturesJob.nodeSculptorStates = nodeSculptorStatesDoubleBuffer.activeBuffer;
-
-			var texelCount = this.texelCount;
-			JobHandle jobHandle;
-			jobHandle = resetDataTexturesJob.Schedule(arrayLength: texelCount, innerloopBatchCount: 16);
-			jobHandle.Complete();
-
-			// Needed to apply typical texture data to GPU
-			styleDataTexture.Apply(false);
-			sourceFillDataTexture.Apply(false);
-
-			processFillDataTextureCompute.SetVector(prop_AdjustSource, Vector4.zero);
-			processFillDataTextureCompute.SetVector(prop_AdjustLastResult, Vector4.zero);
-
-			processFillDataTextureCompute.Dispatch(0,
-				processFillDataTextureComputeThreadGroups.x,
-				processFillDataTextureComputeThreadGroups.y,
-				processFillDataTextureComputeThreadGroups.z);
-		}
-
-		void UpdateFillDataTextureState()
-		{
-			switch (fillDataTextureState) {
-			case FillDataTextureState.Changed:
-				propagationStep = 0;
-				fillDataTextureState = FillDataTextureState.Propagating;
-				break;
-			case FillDataTextureState.Propagating:
-				propagationStep++;
-				if (propagationStep >= propagationSteps) {
-					fillDataTextureState = FillDataTextureState.Idle;
-				}
-				break;
-			}
-		}
-	}
+    [RequireComponent(typeof(TransformChangeDetector))]
+    [AddComponentMenu("Sediment/Solid Sediment Chunk")]
+    [ExecuteAlways]
+    public partial class SedimentChunk : MonoBehaviour, ITransformChangeListener
+    {
+
+        #region Baking
+
+            public bool        isBaked;
+            public Mesh        bakedStaticMesh;
+            
+            public bool        previewStaticMesh;
+            
+            [LayerField]
+            public int collisionLayer;
+
+            #region Collision
+
+                NativeList<ColliderInstruction> colliderInstructions;
+                
+                NativeOctree<OctreeNode>             collisionOctree;
+                NativeOctree<OctreeNodeDynamicState> collisionOctreeDynamicState;
+                
+                GameObject              collisionGameObject;
+                List<BoxCollider> boxColliders;
+                
+                [SerializeField] [HideInInspector] int octreeLeafNodeCount;
+                
+                EvaluateOctreeLeafNodesJob   evaluateOctreeLeafNodesJob;
+                EvaluateOctreeChildNodesJob[] evaluateOctreeChildNodesJobs;
+                
+                CreateOctreeColliderInstructionsJob createOctreeColliderInstructionsJob;
+                SortColliderInstructionsJob         sortColliderInstructionsJob;
+
+                bool isCollisionSetUp { get; set; }
+
+                JobHandle ScheduleCollisionJobs(JobHandle dependency)
+                {
+                    JobHandle handle = dependency;
+                    
+                    evaluateOctreeLeafNodesJob.nodeStaticStates     = nodeStaticStates;
+                    evaluateOctreeLeafNodesJob.nodeSculptorStates   = nodeSculptorStatesDoubleBuffer.activeBuffer;
+                    evaluateOctreeLeafNodesJob.nodeDynamicStates    = volatileDynamicStateContainer;
+                    evaluateOctreeLeafNodesJob.octree               = collisionOctree;
+                    evaluateOctreeLeafNodesJob.gridExtents          = gridExtents;
+                    evaluateOctreeLeafNodesJob.octreeLeafNodeDynamicStates = collisionOctreeDynamicState.GetLeafNodeArraySlice();
+            
+                    colliderInstructions.Clear();
+                    
+                    createOctreeColliderInstructionsJob.octreeStaticStates    = collisionOctree;
+                    createOctreeColliderInstructionsJob.octreeDynamicStates   = collisionOctreeDynamicState;
+                    createOctreeColliderInstructionsJob.edgeLength            = edgeLength;
+                    createOctreeColliderInstructionsJob.gridExtents           = gridExtents;
+                    createOctreeColliderInstructionsJob.nodeFillThresholdForCollision = math.clamp(nodeFillThresholdForCollision, 0, 0.9999999f);
+                    createOctreeColliderInstructionsJob.nodeSizeMultplier     = colliderExtraSize;
+                    createOctreeColliderInstructionsJob.colliderInstructions  = colliderInstructions.AsParallelWriter();
+            
+                    sortColliderInstructionsJob.colliderInstructions = colliderInstructions.AsDeferredJobArray();
+            
+                    handle = evaluateOctreeLeafNodesJob.Schedule(octreeLeafNodeCount, 16, handle);
+                    
+                    for (int i = 0; i < collisionOctree.depth; i++)
+                    {
+                        EvaluateOctreeChildNodesJob childNodesJob = evaluateOctreeChildNodesJobs[i];
+                        handle = childNodesJob.Schedule(NativeOctree<OctreeNode>.NodeCountAtDepth(childNodesJob.depth), 16, handle);
+                    }
+                    
+                    handle = createOctreeColliderInstructionsJob.Schedule(collisionOctree.nodeCount, 16, handle);
+                    
+                    handle = sortColliderInstructionsJob.Schedule(handle);
+
+                    return handle;
+                }
+
+                void OnCollisionJobsCompleted()
+                {
+                    int colliderIndex = -1;
+                    
+                    int i = 0;
+                    while (i < colliderInstructions.Length && i < boxColliders.Count)
+                    {
+                        BoxCollider boxCollider = boxColliders[i];
+                        boxCollider.enabled = true;
+                        
+                        ColliderInstruction instruction = colliderInstructions[i];
+
+                        if (math.distancesq(boxCollider.center, instruction.center) > math.EPSILON)
+                        {
+                            boxCollider.center = instruction.center;
+                        }
+            
+                        if (math.distancesq(boxCollider.size, instruction.size) > math.EPSILON)
+                        {
+                            boxCollider.size = instruction.size;
+                        }
+                        
+                        i++;
+                        colliderIndex++;
+                    }
+                    
+                    // Disable unused colliders
+                    for (int j = colliderIndex + 1; j < boxColliders.Count; j++)
+                    {
+                        boxColliders[j].enabled = false;
+                    }
+                }
+
+                
+                void GenerateColliders()
+                {
+                    if (collisionGameObject == null)
+                    {
+                        collisionGameObject = new GameObject(gameObject.name + " [Collision] (Not saved)")
+                        {
+                            hideFlags = HideFlags.DontSave,
+                        };
+
+                        collisionGameObject.transform.SetParent(transform, false);
+                        collisionGameObject.layer = collisionLayer;
+                    }
+
+                    if (boxColliders == null)
+                    {
+                        boxColliders = new List<BoxCollider>(maxColliderCount);
+                        
+                        for (int z = 0; z < maxColliderCount; z++)
+                        {
+                            BoxCollider collider = collisionGameObject.AddComponent<BoxCollider>();
+                                        collider.enabled = false;
+
+                            boxColliders.Add(collider);
+                        }
+                    }
+                }
+
+                void SetupCollision(bool isValidating = false)
+                {
+                    octreeLeafNodeCount = NativeOctree<OctreeNode>.NodeCountAtDepth(octreeDepth);
+                    int colliderBufferSize = math.max(maxColliderCount, octreeLeafNodeCount);
+                    
+                    if (!collisionOctree.isCreated)
+                    {
+                        collisionOctree = new NativeOctree<OctreeNode>(octreeDepth, Allocator.Persistent);
+                    }
+
+                    if (!collisionOctreeDynamicState.isCreated)
+                    {
+                        collisionOctreeDynamicState = new NativeOctree<OctreeNodeDynamicState>(octreeDepth, Allocator.Persistent);
+                    }
+
+                    if (!colliderInstructions.IsCreated)
+                    {
+                        colliderInstructions = new NativeList<ColliderInstruction>(colliderBufferSize, Allocator.Persistent);
+                    }
+                    
+                    if (octreeDepth > 0)
+                    {
+                        evaluateOctreeChildNodesJobs = new EvaluateOctreeChildNodesJob[octreeDepth];
+                    }
+                        
+                    for (int i = 0; i < collisionOctree.depth; i++)
+                    {
+                        int jobBatchDepth = collisionOctree.depth - i - 1;
+                        
+                        evaluateOctreeChildNodesJobs[i] = new EvaluateOctreeChildNodesJob()
+                        {
+                            depth              = jobBatchDepth,
+                            dynamicStateResults = collisionOctreeDynamicState.octreeNodes,
+                            octree             = collisionOctree
+                        };
+                    }
+                    
+                    // Only generate/destroy colliders when in play mode
+                    if (!isValidating && Application.IsPlaying(gameObject))
+                    {
+                        GenerateColliders();
+                    }
+
+                    isCollisionSetUp = true;
+                }
+
+                void TearDownCollision(bool isValidating = false)
+                {
+                    isCollisionSetUp = false;
+                    
+                    if (!isValidating)
+                    {
+                        if (boxColliders != null)
+                        {
+                            boxColliders.Clear();
+                            boxColliders = null;
+                        }
+
+                        if (collisionGameObject)
+                        {
+                            if (Application.IsPlaying(gameObject))
+                            {
+                                Destroy(collisionGameObject);
+                            }
+                            else
+                            {
+                                DestroyImmediate(collisionGameObject);
+                            }
+
+                            collisionGameObject = null;
+                        }
+                    }
+
+                    if (colliderInstructions.IsCreated)
+                    {
+                        colliderInstructions.Dispose();
+                    }
+                    
+                    if (collisionOctreeDynamicState.isCreated)
+                    {
+                        collisionOctreeDynamicState.Dispose();
+                    }
+                    
+                    if (collisionOctree.isCreated)
+                    {
+                        collisionOctree.Dispose();
+                    }
+                }
+            #endregion
+            
+            public void Bake()
+            {
+                if (isBaked)
+                {
+                    return;
+                }
+                
+                CreateStaticMesh();
+                
+                isBaked = true;
+            }
+
+            public void Unbake()
+            {
+                if (!isBaked)
+                {
+                    return;
+                }
+
+                if (gameObject.TryGetComponent(out MeshFilter meshFilter))
+                {
+                    DestroyImmediate(meshFilter);
+                }
+
+                if (gameObject.TryGetComponent(out MeshRenderer meshRenderer))
+                {
+                    DestroyImmediate(meshRenderer);
+                }
+
+                bakedStaticMesh = null;
+                isBaked         = false;
+            }
+
+            bool ToggleStaticMesh(Camera camera)
+            {
+                if (!gameObject.TryGetComponent(out MeshRenderer meshRenderer))
+                {
+                    return false;
+                }
+                
+                bool shouldShowStaticMesh = ShouldShowStaticMesh(camera);
+
+                meshRenderer.enabled = shouldShowStaticMesh;
+                
+                return shouldShowStaticMesh;
+            }
+
+            bool ShouldShowStaticMesh(Camera camera)
+            {
+                if (!isBaked)
+                {
+                    return false;
+                }
+                
+                if (hasSomeMelting || liveSculptors)
+                {
+                    return false;
+                }
+
+                if (currentSnapshotType != SnapshotType.None)
+                {
+                    return false;
+                }
+
+                if (worldBounds.SqrDistance(camera.transform.position) < staticMeshDistance * staticMeshDistance)
+                {
+                    return false;
+                }
+
+                return true;
+            }
+
+            void CreateStaticMesh()
+            {
+                bool previousInstanceFrustumCulling = instanceFrustumCulling;
+                
+                ComputeInstanceData(new Camera());
+                
+                instanceFrustumCulling = previousInstanceFrustumCulling;
+                
+                // Simple
+                Mesh simpleMeshLevel = CreateStaticMeshForLevel(
+                    simpleInstanceMesh, 
+                    simpleInstanceDataIndexBuffer, 
+                    simpleInstanceMeshArgsBuffer);
+                
+                // Static
+                Mesh staticMeshLevel = CreateStaticMeshForLevel(
+                    staticInstanceMesh, 
+                    staticInstanceDataIndexBuffer, 
+                    staticInstanceMeshArgsBuffer);
+
+                // Melted
+                Mesh meltedMeshLevel = CreateStaticMeshForLevel(
+                    meltedInstanceMesh, 
+                    meltedInstanceDataIndexBuffer, 
+                    meltedInstanceMeshArgsBuffer);
+
+                CombineInstance[] combine = new CombineInstance[]
+                {
+                    new CombineInstance() {mesh = simpleMeshLevel},
+                    new CombineInstance() {mesh = staticMeshLevel},
+                    new CombineInstance() {mesh = meltedMeshLevel}
+                };
+
+                Mesh combinedMesh = new Mesh();
+
+                try
+                {
+                    combinedMesh.CombineMeshes(combine, true, false);
+                }
+                catch (ArgumentException)
+                {
+                    combinedMesh.indexFormat = IndexFormat.UInt32;
+                    combinedMesh.CombineMeshes(combine, true, false);
+                }
+
+                foreach (CombineInstance levelMesh in combine)
+                {
+                    SedimentUtil.DestroyObjectAppropriately(levelMesh.mesh);
+                }
+
+                bakedStaticMesh = combinedMesh;
+
+                MeshFilter meshFilter = gameObject.GetComponent<MeshFilter>();
+
+                if (meshFilter == null)
+                {
+                    meshFilter = gameObject.AddComponent<MeshFilter>();
+                }
+
+                meshFilter.sharedMesh = combinedMesh;
+
+                if (gameObject.GetComponent<MeshRenderer>() == null)
+                {
+                    MeshRenderer meshRenderer = gameObject.AddComponent<MeshRenderer>();
+                    
+                    meshRenderer.enabled              = false;
+                    meshRenderer.shadowCastingMode    = shadowCastingMode;
+                    meshRenderer.material             = SedimentSettings.instance.sedimentChunkStaticMeshMaterial;
+                }
+            }
+            
+            Mesh CreateStaticMeshForLevel(
+                Mesh instanceMesh,
+                ComputeBuffer indiciesBuffer,
+                ComputeBuffer meshArgsBuffer)
+            {
+                // Get instance count on this level of detail
+                uint[] commandData = new uint[4];
+                meshArgsBuffer.GetData(commandData);
+                int levelCount = (int)commandData[1];
+                
+                if (levelCount == 0)
+                {
+                    return new Mesh();
+                }
+                
+                int vertexCount    = instanceMesh.vertexCount;
+                int indicesCount   = (int)instanceMesh.GetIndexCount(0);
+                
+                ComputeBuffer meshVertexBuffer = new ComputeBuffer(vertexCount, 12);
+                ComputeBuffer meshNormalBuffer = new ComputeBuffer(vertexCount, 12);
+                ComputeBuffer meshUV0Buffer    = new ComputeBuffer(vertexCount, 16);
+                ComputeBuffer meshIndexBuffer  = new ComputeBuffer(indicesCount, 4);
+                
+                using (Mesh.MeshDataArray readOnlyMesh = Mesh.AcquireReadOnlyMeshData(instanceMesh))
+                {
+                    Mesh.MeshData data = readOnlyMesh[0];
+
+                    using (NativeArray<Vector3> normalsArray = new NativeArray<Vector3>(vertexCount, Allocator.Temp))
+                    {
+                        data.GetVertices(normalsArray);
+                        meshVertexBuffer.SetData(normalsArray);
+                    }
+                    
+                    using (NativeArray<Vector3> normalsArray = new NativeArray<Vector3>(vertexCount, Allocator.Temp))
+                    {
+                        data.GetNormals(normalsArray);
+                        meshNormalBuffer.SetData(normalsArray);
+                    }
+                    
+                    using (NativeArray<Vector4> uv0Array = new NativeArray<Vector4>(vertexCount, Allocator.Temp))
+                    {
+                        data.GetUVs(0, uv0Array);
+                        meshUV0Buffer.SetData(uv0Array);
+                    }
+                    
+                    using (NativeArray<int> indexArray = new NativeArray<int>(indicesCount, Allocator.Temp))
+                    {
+                        data.GetIndices(indexArray, 0);
+                        meshIndexBuffer.SetData(indexArray);
+                    }
+                }
+
+                ComputeShader bakeMeshShader = Instantiate(Resources.Load<ComputeShader>("SedimentChunkBakeStaticMesh"));
+
+                int bakedTriangleCount = indicesCount / 3 * levelCount;
+                
+                ComputeBuffer bakedMeshTriangleBuffer = new ComputeBuffer(
+                    bakedTriangleCount,
+                    sizeof(float) * 3 * 8,
+                    ComputeBufferType.Append);
+                bakedMeshTriangleBuffer.SetCounterValue(0);
+
+                // Dispatch
+                bakeMeshShader.GetKernelThreadGroupSizes(0, out uint threadGroupSize, out _, out _);
+                int threadCount = (int)math.ceil((float)bakedTriangleCount / threadGroupSize);
+                
+                bakeMeshShader.SetInt("_MaxTriangleCount", bakedTriangleCount);
+
+                bakeMeshShader.SetBuffer(0, "_InstanceDataIndexBuffer", indiciesBuffer);
+                bakeMeshShader.SetBuffer(0, "_InstanceDataBuffer", instanceDataBuffer);
+                bakeMeshShader.SetBuffer(0, "_FragmentTransformsBuffer", fragmentTransformsBuffer);
+                bakeMeshShader.SetBuffer(0, "_FragmentTransformsBeforeSmoothingBuffer", fragmentTransformsBeforeSmoothingBuffer);
+
+                bakeMeshShader.SetInt("_InstanceMeshVertexCount", vertexCount);
+                bakeMeshShader.SetInt("_InstanceMeshIndexCount", indicesCount);
+                bakeMeshShader.SetInt("_InstanceMeshTriangleCount", indicesCount / 3);
+                bakeMeshShader.SetInt("_InstanceMeshFragmentCount", meshFragmentCount);
+                
+                bakeMeshShader.SetBuffer(0, "_InstanceMeshVertexBuffer", meshVertexBuffer);
+                bakeMeshShader.SetBuffer(0, "_InstanceMeshNormalBuffer", meshNormalBuffer);
+                bakeMeshShader.SetBuffer(0, "_InstanceMeshUV0Buffer", meshUV0Buffer);
+                bakeMeshShader.SetBuffer(0, "_InstanceMeshIndexBuffer", meshIndexBuffer);
+
+                bakeMeshShader.SetBuffer(0, "_BakedMeshTriangleBuffer", bakedMeshTriangleBuffer);
+
+                bakeMeshShader.SetInt("_HasMeltGlowAxis", meltGlowAxis != null ? 1 : 0);
+                
+                bakeMeshShader.SetTexture(0, "_DataTexture", fillDataTexture);
+                bakeMeshShader.SetTexture(0, "_StyleDataTexture", styleDataTexture);
+
+                bakeMeshShader.SetFloat("_EdgeLength", edgeLength);
+                bakeMeshShader.SetVector("_GridExtent", (Vector3)new float3(gridExtents));
+                bakeMeshShader.SetFloat("_SdfDistanceScale", sdfDistanceScale);
+                
+                // Glow gradient
+                if (gradientController)
+                {
+                    bakeMeshShader.SetVector("_PackedGlowGradient", (Vector4)PackGlowGradient(gradientController));
+                }
+                
+                bakeMeshShader.Dispatch(0, threadCount, 1, 1);
+                
+                // Get triangle count
+                ComputeBuffer triangleCountBuffer = new ComputeBuffer(1, 4, ComputeBufferType.Raw);
+                ComputeBuffer.CopyCount(bakedMeshTriangleBuffer, triangleCountBuffer, 0);
+
+                int[] triangleCountArray = new int[1];
+                triangleCountBuffer.GetData(triangleCountArray);
+
+                int sedimentMeshTriangleCount     = triangleCountArray[0];
+                int sedimentMeshVertexIndiciesCount = sedimentMeshTriangleCount * 3;
+                
+                // Arrage in vertex buffer
+                bakedStaticMesh = new Mesh();
+
+                // Mesh uses 16-bit indicies by default. Switch to 32-bit indicies only if the vertex count overflows
+                if (sedimentMeshVertexIndiciesCount > ushort.MaxValue)
+                {
+                    bakedStaticMesh.indexFormat = IndexFormat.UInt32;
+                }
+                
+                if (sedimentMeshVertexIndiciesCount > 0)
+                {
+                    GeneratedTriangle[] triangleArray = new GeneratedTriangle[sedimentMeshTriangleCount];
+                    bakedMeshTriangleBuffer.GetData(triangleArray);
+
+                    Vector3[] sedimentMeshVertexArray       = new Vector3[sedimentMeshVertexIndiciesCount];
+                    Vector3[] sedimentMeshVertexNormalArray = new Vector3[sedimentMeshVertexIndiciesCount];
+                    Vector2[] sedimentMeshVertexUV0Array    = new Vector2[sedimentMeshVertexIndiciesCount];
+
+                    for (int i = 0; i < sedimentMeshTriangleCount; i++)
+                    {
+                        sedimentMeshVertexArray[i * 3]             = triangleArray[i].vertexA;
+                        sedimentMeshVertexArray[i * 3 + 1]         = triangleArray[i].vertexB;
+                        sedimentMeshVertexArray[i * 3 + 2]         = triangleArray[i].vertexC;
+
+                        sedimentMeshVertexNormalArray[i * 3]     = triangleArray[i].normalA;
+                        sedimentMeshVertexNormalArray[i * 3 + 1] = triangleArray[i].normalB;
+                        sedimentMeshVertexNormalArray[i * 3 + 2] = triangleArray[i].normalC;
+
+                        sedimentMeshVertexUV0Array[i * 3]         = triangleArray[i].uv0A;
+                        sedimentMeshVertexUV0Array[i * 3 + 1]     = triangleArray[i].uv0B;
+                        sedimentMeshVertexUV0Array[i * 3 + 2]     = triangleArray[i].uv0C;
+                    }
+                    
+                    bakedStaticMesh.SetVertices(sedimentMeshVertexArray);
+                    bakedStaticMesh.SetNormals(sedimentMeshVertexNormalArray);
+                    bakedStaticMesh.SetUVs(0, sedimentMeshVertexUV0Array);
+                    bakedStaticMesh.SetIndices(Enumerable.Range(0, sedimentMeshVertexIndiciesCount).ToArray(), instanceMesh.GetTopology(0), 0);
+                }
+                
+                meshVertexBuffer.Release();
+                meshNormalBuffer.Release();
+                meshUV0Buffer.Release();
+                meshIndexBuffer.Release();
+                bakedMeshTriangleBuffer.Release();
+                triangleCountBuffer.Release();
+                SedimentUtil.DestroyObjectAppropriately(bakeMeshShader);
+
+                return bakedStaticMesh;
+            }
+        #endregion
+        
+        #region Debug
+
+            [HideInInspector]
+            public Mesh     debugInstanceMesh;
+            [HideInInspector]
+            public Material debugInstanceMaterial;
+            
+            [HideInInspector]
+            [Tooltip("Change to generate other randomisations than the default. Doesn't really mean anything except that each value will generate a different scale randomisation.")]
+            public              uint scaleRandomisationSeed;
+            
+            [Tooltip("This allows toggling of the debug rendering of sediment chunks to evaluate the proper visuals")]
+            [HideInInspector]
+            public bool enableDebugRendering;
+            
+            ComputeBuffer                  debugInstanceTransformsBuffer;
+            MaterialPropertyBlock          debugMaterialProps;
+            NativeArray<float4x4>          debugInstanceTransformsArray;
+            CameraDrawCallback             debugRenderCallback;
+        #endregion
+        
+        #region Queries
+
+            QueryRegionFillJob queryRegionFillJob;
+            
+            [Tooltip("Should this chunk query itself after each update so something else can query this specific chunk's fill etc?")]
+            [SerializeField]
+            internal bool querySelfDuringUpdate;
+            
+            QueryJobResultContainers selfQueryJobResultContainers;
+            QueryRegionFillJob       selfQueryRegionFillJob;
+        #endregion
+        
+        #region Compute Pools
+
+            static ComputeShader                s_SedimentChunkProcessTextureCs;
+            static ObjectPool<ComputeShader>    s_SedimentChunkProcessTextureComputePool;
+            static ComputeShader                s_SedimentChunkTransformsCs;
+            static ObjectPool<ComputeShader>    s_SedimentChunkTransformsComputePool;
+            static ComputeShader                s_SedimentChunkFragmentTransformsCs;
+            static ObjectPool<ComputeShader>    s_SedimentChunkFragmentTransformsComputePool;
+        #endregion
+        
+        #region Chunk Visuals Setup
+
+            [HideInInspector]
+            public Mesh    instanceMesh;
+            [HideInInspector]
+            public Material    instanceMaterial;
+
+            public SedimentChunkMeshData overrideMeshData;
+            
+            public Material overrideMaterial;
+            
+            public uint seed;
+
+            public bool mirrorX;
+            public bool mirrorY;
+            public bool mirrorZ;
+            
+            [Range(0, 1)]
+            public float asymmetry;
+            
+            public bool disableDrawing;
+            
+            public bool useCustomColor;
+            
+            public bool enableMeltGlowDistanceOverride;
+
+            public SedimentChunkGradientController gradientController;
+
+            [Min(0.15f)]
+            public Transform meltGlowAxis;
+            
+            public int meshScalesetOverride;
+
+            public bool enableMeshScalesetOverride;
+
+            public float bevelSizeOverride;
+
+            public bool enableBevelSizeOverride;
+
+            public DepthBaker depthBaker;
+
+            public MeshRenderer[] realityMeltingObjects;
+            
+            public SkinnedMeshRenderer[] realityMeltingSkinnedMeshes;
+
+            public bool previewRealityMelting;
+            
+            public bool forceRevealRealityMelting;
+
+            public bool enableRealityMeltScaleOverride;
+            
+            public bool disableRealityMeltAlphaMask;
+
+            public bool invertRealityMelt;
+
+            #region Visuals Setup
+
+                bool rendererReady;
+                
+                int simpleMeshDepth;
+                int staticMeshDepth;
+                int meltedMeshDepth;
+                
+                Mesh simpleInstanceMesh;
+                Mesh staticInstanceMesh;
+                Mesh meltedInstanceMesh;
+                
+                SedimentChunkMeshData           selectedInstanceMeshData;
+                SedimentChunkMeshData.ScaleData selectedScaleMeshData;
+                Material                        selectedInstanceMaterial;
+                
+                Vector3 meshSize;
+                float   averageMeshScale;
+                float   averageTransformLossyScale;
+                int     scaleInverted;
+            #endregion
+        #endregion
+        
+        #region Buffers
+            ComputeBuffer instanceDataBuffer;
+            
+            ComputeBuffer simpleInstanceDataIndexBuffer;
+            ComputeBuffer staticInstanceDataIndexBuffer;
+            ComputeBuffer meltedInstanceDataIndexBuffer;
+            
+            ComputeBuffer fragmentTransformsBuffer;
+            ComputeBuffer fragmentTransformsBeforeSmoothingBuffer;
+            ComputeBuffer meshPivotsBuffer;
+            ComputeBuffer meshSizesBuffer;
+            ComputeBuffer meshOrientationsBuffer;
+            ComputeBuffer meshStripesBuffer;
+            ComputeBuffer meshParentIndiciesBuffer;
+            ComputeBuffer meshDepthsBuffer;
+        #endregion
+        
+        #region Materials
+            MaterialPropertyBlock visualsMaterialProps;
+        #endregion
+        
+        #region Source Fill Data
+            Texture3D sourceFillDataTexture;
+            
+            RenderTexture    fillDataProcessXYTexture;
+            RenderTexture    fillDataProcessZWTexture;
+            RenderTexture    fillDataTexture;
+            Texture3D        styleDataTexture;
+            Texture3D        noiseTexture;
+            ComputeShader processFillDataTextureCompute;
+            Vector3Int    processFillDataTextureComputeThreadGroups;
+
+            int propagationSteps;
+            int propagationStep;
+            
+            FillDataTextureState fillDataTextureState;
+            
+            Matrix4x4     localToDataMatrix;
+        #endregion
+        
+        #region Reality Melting
+
+            MaterialPropertyBlock realityProperties;
+            int[] realityObjectSharedMaterialCounts;
+            int[] realitySkinnedMeshesSharedMaterialCounts;
+        #endregion
+        
+        #region Compute
+            ComputeShader                                      transformsCompute;
+            ComputeShader                                      fragmentTransformsCompute;
+            ComputeBuffer                                      simpleInstanceMeshArgsBuffer;
+            ComputeBuffer                                      staticInstanceMeshArgsBuffer;
+            ComputeBuffer                                      meltedInstanceMeshArgsBuffer;
+        #endregion
+        
+        #region Reserved State
+            int         renderLayer;
+            int         instanceCount;
+            int         meshFragmentCount;
+            int         fragmentCount;
+            
+            bool        hasRealityMeltingMeshes;
+            bool        hasRealityMeltingSkinnedMeshes;
+
+            float       lastPropagateTime;
+            float       elapsedSinceLastPropagate;
+
+            bool        computeRunRequired;
+        #endregion
+        
+        #region Constants
+            public const float sdfDistanceScale = 8.0f;
+            const       float maxMeltFractureDistance = 1.0f;
+            const       float defaultRealityMeltScale = 1.0f;
+        #endregion
+        
+        #region Jobs
+
+            #region Texture Jobs
+
+                ResetDataTexturesJob           resetDataTexturesJob;
+                UpdateDataTexturesJob          updateDataTexturesJob;
+                UpdateSourceFillDataTextureJob updateSourceFillDataTextureJob;
+            #endregion
+            
+            CameraDrawCallback renderVisualsCallback;
+
+            ApplySculptorsJob applySculptorsJob;
+            
+            NativeParallelMultiHashMap<int, SculptorInfo> sculptorHierarchy;
+            
+            List<SedimentChunkSculptor> allChunkSculptors;
+        #endregion
+        
+        #region Snapshots
+
+            public static SnapshotStateData DefaultSnapshotState;
+            
+            public SnapshotStateData postInteractionSnapshot;
+            
+            NativeParallelMultiHashMap<int, SculptorInfo> currentSnapshotSculptors;
+        #endregion
+        
+        #region Regrowth
+
+            public bool canRegrow;
+            public bool allowRefillFromEmpty;
+        #endregion
+        
+        #region Light Testing
+
+            [Tooltip("Should this chunk raycast into the scene to check whether melt lights are obstructed by other collision?")]
+            public bool testLightsForObstruction;
+            
+            public bool liveSculptors;
+            
+            int pendingSpotlightsListIndex;
+            NativeListDoubleBuffer<SedimentCastSpotlightInfo> freezeSpotlightsDoubleBuffer;
+            
+            NativeArray<RaycastCommand> raycastCommands;
+            NativeArray<RaycastHit> raycastResults;
+            
+            JobHandle updateJobHandle;
+            
+            bool jobsStarted;
+            
+            NativeList<FillChangeInfo>  fillChanges;
+            NativeList<StateChangeInfo> stateChanges;
+            
+            BuildSurfaceHullJob      buildSurfaceHullJob;
+            ResetRaycastCommandsJob  resetRaycastCommandsJob;
+            BuildRaycastCommandsJob  buildRaycastCommandsJob;
+            UpdateFillAmountsJob     updateFillAmountsJob;
+
+        #endregion
+
+        #region Particles
+
+            static ParticleSystem instantiatedDefaultMeltParticles;
+            static ParticleSystem instantiatedDefaultFreezeParticles;
+
+            [Tooltip("Supports referencing prefabs or ParticleSystems in the scene. If a prefab is referenced, an instance will be spawned. This reference supports local simulation space for spawned prefabs, and local and world simulation space for referenced particle systems." +
+                     "Remember to set the ParticleSystem not to autoplay!")]
+            [FormerlySerializedAs("meltParticles")]
+            [Header("Melt Particles")]
+            public ParticleSystem overrideMeltParticles;
+            
+            [Header("Freeze Particles")]
+            [Tooltip(
+                "Supports referencing prefabs or ParticleSystems in the scene. If a prefab is referenced, an instance will be spawned. This reference supports local simulation space for spawned prefabs, and local and world simulation space for referenced particle systems." +
+                "Remember to set the ParticleSystem not to autoplay!")]
+            public ParticleSystem overrideFreezeParticles;
+
+            ParticleSystem instantiatedMeltParticles;
+            ParticleSystem instantiatedFreezeParticles;
+
+            Unity.Mathematics.Random emitPositionRandomiser;
+            
+            NativeArray<float> meltParticleFillTrackers;
+            
+            NativeList<EmitParticleInstruction>           emitMeltParticleInstructions;
+            NativeList<ParticleSystem.EmitParams> emitFreezeParticleInstructions;
+            
+            UpdateMeltParticleEmitCooldownsJob updateMeltParticleEmitCooldownsJob;
+            UpdateFreezeParticlesEmissionJob   updateFreezeParticlesEmissionJob;
+        #endregion
+        
+        #region Fracturing
+
+            [Range(0,1)]
+            public float initialSpinStyle;
+            
+            [Range(0,1)]
+            public float initialScaleStyle;
+            
+            [Range(0,1)]
+            public float initialShrinkStyle;
+
+            
+            public bool enableGlowCooldownTimeOverride;
+            
+            public bool enableFractureCooldownTimeOverride;
+            
+            public bool enableRegrowGlowCooldownTimeOverride;
+            
+            [Tooltip("Cull individual instances inside the chunk")]
+            public bool instanceFrustumCulling;
+        #endregion
+
+        #region Disable Melting
+
+            public bool unmeltable;
+
+            public bool limitMeshDetail;
+        #endregion
+
+        #region Octree
+            NativeArray<NodeStaticState>                nodeStaticStates;
+            NativeArrayDoubleBuffer<NodeSculptorState>   nodeSculptorStatesDoubleBuffer;
+            int activeDynamicStateIndex;
+
+            float elapsedSinceLastGlowUpdate;
+
+            NativeList<int> surfaceHullNodeIndicesList;
+        #endregion
+        
+        #region Refresh Jobs
+        
+            RefreshStaticStatesJob  refreshStaticStatesJob;
+            RefreshDynamicStatesJob refreshDynamicStatesJob;
+        #endregion
+    }
 }
