@@ -43,15 +43,15 @@ namespace Brivatia
 						int3 nodeGridCoords = collisionOctree.GetGridCoordForNode(nodeIndex);
 						int3 nodeCellIndex = nodeGridCoords % new int3(2); // Each node is an octree at [depth - 1]
 
-						int3 su3Origin = parentOrigin + parentChildSize * nodeCellIndex + nodeCellIndex;
-						int3 su3MaxNodePos = min(su3Origin + parentChildSize, parentMaxNodePos);
-						int3 su3Size = (su3MaxNodePos - su3Origin) + new int3(1, 1, 1);
+						int3 nodeOrigin = parentOrigin + parentChildSize * nodeCellIndex + nodeCellIndex;
+						int3 nodeMaxNodePos = min(nodeOrigin + parentChildSize, parentMaxNodePos);
+						int3 nodeSize = (nodeMaxNodePos - nodeOrigin) + new int3(1, 1, 1);
 
 						nodes[nodeIndex] = new OctreeNode {
-							origin = su3Origin,
-							size = su3Size,
-							minNodePos = su3Origin,
-							maxNodePos = su3MaxNodePos,
+							origin = nodeOrigin,
+							size = nodeSize,
+							minNodePos = nodeOrigin,
+							maxNodePos = nodeMaxNodePos,
 						};
 					}
 				}

@@ -478,18 +478,18 @@ namespace Brivatia
                     return;
                 }
 
-                var f = meltParticleFillTrackers[nodeIndex];
-                f += math.saturate(-fillChangeInfo.fillChange);
+                var fillTracker = meltParticleFillTrackers[nodeIndex];
+                fillTracker += math.saturate(-fillChangeInfo.fillChange);
 
-                const float g = 0.9f;
+                const float emitThreshold = 0.9f;
                 var meltFillRange = 1 - minFillForEmittingMeltParticles;
-                var p = f / math.max(meltFillRange, 0.0001f);
+                var meltedProportion = fillTracker / math.max(meltFillRange, 0.0001f);
                 //keeping unexhausted fill in the tracker value
 
                 if (meltParticlesPerNode <= 1)
                 {
                     //floating point math may have left unexhausted fill in the tracker value
-                    if (p >= g)
+                    if (meltedProportion >= emitThreshold)
                     {
                         //use consistent golden ratio sequence to decide if a single particle should emit, weighted by 'meltParticlesPerNode' value
                         var seedRandom = math.frac(seed + PHI * index);
@@ -501,12 +501,12 @@ namespace Brivatia
                                 nodeIndex = nodeIndex
                             });
                         }
-                        f = 0;
+                        fillTracker = 0;
                     }
                 }
                 else
                 {
-                    var numberOfParticles = (int)(p * meltParticlesPerNode);
+                    var numberOfParticles = (int)(meltedProportion * meltParticlesPerNode);
                     numberOfParticles = math.min(numberOfParticles, (int)math.round(meltParticlesPerNode));
                     for (var i = 0; i < numberOfParticles; i++)
                     {
@@ -517,10 +517,10 @@ namespace Brivatia
                         });
                     }
 
-                    f -= numberOfParticles / meltParticlesPerNode;
+                    fillTracker -= numberOfParticles / meltParticlesPerNode;
                 }
 
-                meltParticleFillTrackers[nodeIndex] = f;
+                meltParticleFillTrackers[nodeIndex] = fillTracker;
             }
         }
         #endregion

@@ -413,10 +413,10 @@ namespace Brivatia
                 {
                     Mesh.MeshData data = readOnlyMesh[0];
 
-                    using (NativeArray<Vector3> normalsArray = new NativeArray<Vector3>(vertexCount, Allocator.Temp))
+                    using (NativeArray<Vector3> verticesArray = new NativeArray<Vector3>(vertexCount, Allocator.Temp))
                     {
-                        data.GetVertices(normalsArray);
-                        meshVertexBuffer.SetData(normalsArray);
+                        data.GetVertices(verticesArray);
+                        meshVertexBuffer.SetData(verticesArray);
                     }
                     
                     using (NativeArray<Vector3> normalsArray = new NativeArray<Vector3>(vertexCount, Allocator.Temp))
