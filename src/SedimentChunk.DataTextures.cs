@@ -383,11 +383,11 @@ namespace Brivatia
 			get
 			{
 				if (unmeltable) {
-					return 1f;
+					return defaultRealityMeltScale;
 				}
 
 				if (!enableRealityMeltScaleOverride) {
-					return 1f;
+					return defaultRealityMeltScale;
 				}
 
 				return overrideRealityMeltScale;
@@ -585,8 +585,7 @@ namespace Brivatia
 		[BurstCompile]
 		static ushort PackFillDistance(float distance)
 		{
-			var maxSed = 8f;
-			distance /= maxSed;
+			distance /= sdfDistanceScale;
 			distance += 0.5f;
 			distance = saturate(distance);
 			return (ushort)(distance * 0xffff);
@@ -656,7 +655,7 @@ namespace Brivatia
 			{
 				processFillDataTextureCompute = GetProcessFillDataTextureComputeShaderFromPool();
 				processFillDataTextureCompute.name = gameObject.name + s_processFillDataTextureComputeSuffix;
-				processFillDataTextureCompute.SetFloat("_SdfDistanceScale", 8f);
+				processFillDataTextureCompute.SetFloat("_SdfDistanceScale", sdfDistanceScale);
 				processFillDataTextureCompute.SetFloat("_EdgeLength", edgeLength);
 				processFillDataTextureCompute.SetVector(prop_AdjustSource, Vector4.zero);
 				processFillDataTextureCompute.SetVector(prop_AdjustLastResult, Vector4.zero);
