@@ -159,8 +159,7 @@ namespace Brivatia
 					rotation = quaternion.identity,
 					extents = localBounds.extents
 				};
-				var job = ScheduleQueryJob(obb, dependency, selfQueryJobResultContainers, out selfQueryRegionFillJob, volatileDynamicStateContainer);
-				return job;
+				return ScheduleQueryJob(obb, dependency, selfQueryJobResultContainers, out selfQueryRegionFillJob, volatileDynamicStateContainer);
 			} else {
 				return dependency;
 			}
@@ -250,8 +249,7 @@ namespace Brivatia
 			queryRegionFillJob.nodesWithCapacityAccumulator = new NativeAccumulatorInt(allocator: Allocator.TempJob);
 			queryRegionFillJob.nodesWithFillAccumulator = new NativeAccumulatorInt(allocator: Allocator.TempJob);
 
-			JobHandle job;
-			job = queryRegionFillJob.Schedule(arrayLength: nodeCount, innerloopBatchCount: 16);
+			JobHandle job = queryRegionFillJob.Schedule(arrayLength: nodeCount, innerloopBatchCount: 16);
 			job.Complete();
 
 			result = FillOutQueryResult(queryRegionFillJob);
@@ -276,8 +274,7 @@ namespace Brivatia
 			queryRegionFillJob.nodesWithCapacityAccumulator = new NativeAccumulatorInt(allocator: Allocator.TempJob);
 			queryRegionFillJob.nodesWithFillAccumulator = new NativeAccumulatorInt(allocator: Allocator.TempJob);
 
-			JobHandle job;
-			job = queryRegionFillJob.Schedule(arrayLength: nodeCount, innerloopBatchCount: 16);
+			JobHandle job = queryRegionFillJob.Schedule(arrayLength: nodeCount, innerloopBatchCount: 16);
 			job.Complete();
 
 			result = FillOutQueryResult(queryRegionFillJob);
@@ -313,8 +310,7 @@ namespace Brivatia
 				nodesWithFillAccumulator = queryResultContainers.nodesWithFillAccumulator,
 			};
 
-			var jobHandle = queryJob.Schedule(nodeCount, 16, dependency);
-			return jobHandle;
+			return queryJob.Schedule(nodeCount, 16, dependency);
 		}
 	}
 
@@ -432,9 +428,7 @@ namespace Brivatia
 				StaticInitSedimentChunkRenderer();
 			}
 
-			var compute = Instantiate(s_SedimentChunkProcessTextureCs);
-
-			return compute;
+			return Instantiate(s_SedimentChunkProcessTextureCs);
 		}
 
 		static ComputeShader CreateSedimentChunkTransformsCompute()
@@ -733,9 +727,7 @@ namespace Brivatia
 			resetDataTexturesJob.sourceFillDataTexture = sourceFillDataTexture.GetPixelData<v64>(0);
 			resetDataTexturesJob.nodeSculptorStates = nodeSculptorStatesDoubleBuffer.activeBuffer;
 
-			var texelCount = this.texelCount;
-			JobHandle jobHandle;
-			jobHandle = resetDataTexturesJob.Schedule(arrayLength: texelCount, innerloopBatchCount: 16);
+			JobHandle jobHandle = resetDataTexturesJob.Schedule(arrayLength: texelCount, innerloopBatchCount: 16);
 			jobHandle.Complete();
 
 			// Needed to apply typical texture data to GPU

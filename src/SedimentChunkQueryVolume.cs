@@ -30,8 +30,7 @@ namespace Brivatia {
         void CalculateBounds()
         {
             localObb = new Bounds(float3.zero, boxSize * transform.localScale);
-            var worldAabb = Bounding.LocalToWorldBounds(transform.localToWorldMatrix, new Bounds(float3.zero, boxSize));
-            this.worldAabb = worldAabb;
+            worldAabb = Bounding.LocalToWorldBounds(transform.localToWorldMatrix, new Bounds(float3.zero, boxSize));
         }
 
         void OnValidate()
@@ -110,9 +109,8 @@ namespace Brivatia {
                 center = transform.position,
                 extents = localObb.extents
             };
-            var aabb = worldAabb;
 
-            return EnvironmentalSedimentSystem.QueryChunks(obb, aabb, out result);
+            return EnvironmentalSedimentSystem.QueryChunks(obb, worldAabb, out result);
         }
         
         public bool TryGetAsyncQueryResult(out SedimentChunk.QueryResult result)

@@ -394,7 +394,7 @@ namespace Brivatia
 
 				mapChunkNodesToPuddleNodesJob.chunkSpaceToPuddleSpace = chunkSpaceToPuddleSpace;
 				mapChunkNodesToPuddleNodesJob.chunkLocalToWorldSpace = source;
-				mapChunkNodesToPuddleNodesJob.puddleLocalToWorldSpace = (float4x4)puddle.transform.localToWorldMatrix;
+				mapChunkNodesToPuddleNodesJob.puddleLocalToWorldSpace = puddle.transform.localToWorldMatrix;
 				mapChunkNodesToPuddleNodesJob.chunkNodes = chunk.nodeStaticStateContainer;
 				mapChunkNodesToPuddleNodesJob.puddleNodes = puddle.nodeStaticStateContainer;
 				mapChunkNodesToPuddleNodesJob.chunkToPuddleNodeMap = chunkToPuddleNodeMapping;
