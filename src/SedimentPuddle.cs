@@ -861,7 +861,7 @@ namespace Brivatia
         private JobHandle ScheduleCollisionJobs(JobHandle dependency)
         {
             var finalHandle = new JobHandle();
-            var trianglesCount = collisionMeshIndices.Length;
+            var indexCount = collisionMeshIndices.Length;
 
             switch (collisionUpdateStage)
             {
@@ -894,7 +894,7 @@ namespace Brivatia
 
                     bakeCollisionMeshJob.meshInstanceId = collisionMesh.GetInstanceID();
 
-                    if (trianglesCount >= 3)
+                    if (indexCount >= 3)
                     {
                         finalHandle = bakeCollisionMeshJob.Schedule(finalHandle);
                         collisionUpdateStage = CollisionUpdateStage.BakingMesh;
@@ -1448,7 +1448,7 @@ namespace Brivatia
                 nodeCount = simulationNodeCount
             };
 
-            var analyseIslandsJobHandle = new AnalyseIslandsJob()
+            var analyseIslandsJob = new AnalyseIslandsJob()
             {
                 nodeStaticStates = nodeStaticStateContainer,
                 nodeDynamicStates = nodeDynamicStatesDoubleBuffer.backBuffer,
@@ -1458,7 +1458,7 @@ namespace Brivatia
             };
 
             var generateIslandsJobHandle = generateIslandsJob.Schedule(dependency);
-            var finalHandle = analyseIslandsJobHandle.Schedule(maxIslandCount, 1, generateIslandsJobHandle);
+            var finalHandle = analyseIslandsJob.Schedule(maxIslandCount, 1, generateIslandsJobHandle);
 
             return finalHandle;
         }
@@ -1940,10 +1940,10 @@ namespace Brivatia
 
         public bool ShapeQuerySync(ShapeQueryInput worldSpaceInput, out ShapeQueryResult result)
         {
-            using (var handle = new ShapeQueryJobResultContainers())
+            using (var resultContainers = new ShapeQueryJobResultContainers())
             {
-                handle.Allocate(Allocator.TempJob);
-                return ShapeQuerySync(worldSpaceInput, handle, out result);
+                resultContainers.Allocate(Allocator.TempJob);
+                return ShapeQuerySync(worldSpaceInput, resultContainers, out result);
             } 
         }
 
@@ -3627,10 +3627,10 @@ namespace Brivatia
             }
 
 
-            var job1 = JobHandle.CombineDependencies(handle, frozenParticlesEmitJobHandle, meltingParticlesEmitJobHandle);
-            job1 = JobHandle.CombineDependencies(job1, freezeParticlesEmitJobHandle);
-            visualEffectsJobHandle = job1;
-            return job1;
+            var combinedHandle = JobHandle.CombineDependencies(handle, frozenParticlesEmitJobHandle, meltingParticlesEmitJobHandle);
+            combinedHandle = JobHandle.CombineDependencies(combinedHandle, freezeParticlesEmitJobHandle);
+            visualEffectsJobHandle = combinedHandle;
+            return combinedHandle;
 
             GenerateParticleEmitInstructionsJob CreateParticleEmitJob(ParticleEmitMode particleEmitMode, NativeList<ParticleSystem.EmitParams> emitParamsList, ParticleSpawnTimerInfo spawnTimerInfo)
             {
