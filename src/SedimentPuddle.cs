@@ -1231,7 +1231,7 @@ namespace Brivatia
                 }
 
                 float decay = (deltaTime / math.max(glowCooldownTime, math.EPSILON));
-                dynamicState.meltGlow = (half)math.max((float)dynamicState.meltGlow - decay, glow);
+                dynamicState.meltGlow = (half)math.max(dynamicState.meltGlow - decay, glow);
 
                 dynamicStates[index] = dynamicState;
             }
@@ -1702,7 +1702,7 @@ namespace Brivatia
                         isNodeInside = math.distancesq((float3)staticState.localPosition, shapeQuery.centre) < shapeQuery.extents.x * shapeQuery.extents.x;
                         break;
                     case QueryShape.Cylinder:
-                        isNodeInside = Intersection.IsPointInsideCylinder((Unity.Mathematics.float3)staticState.localPosition, shapeQuery.centre, math.rotate(shapeQuery.rotation, math.up()), shapeQuery.extents.y * 2f, shapeQuery.extents.x);
+                        isNodeInside = Intersection.IsPointInsideCylinder((float3)staticState.localPosition, shapeQuery.centre, math.rotate(shapeQuery.rotation, math.up()), shapeQuery.extents.y * 2f, shapeQuery.extents.x);
                         break;
                 }
 
@@ -1949,11 +1949,8 @@ namespace Brivatia
 
         public bool ShapeQuerySync(ShapeQueryInput worldSpaceInput, ShapeQueryJobResultContainers resultContainers, out ShapeQueryResult result)
         {
-            var materialisedHandle = resultContainers;
-            var materialisedInput = worldSpaceInput;
-
             JobHandle handle = default;
-            handle = ScheduleAsyncShapeQuery(materialisedInput, materialisedHandle, handle);
+            handle = ScheduleAsyncShapeQuery(worldSpaceInput, resultContainers, handle);
             handle.Complete();
 
             return FillOutShapeQueryResult(resultContainers, out result);
@@ -2133,7 +2130,7 @@ namespace Brivatia
         void SetupInstanceData()
         {
             // e.g. Grid is 8x8 but spacing is 4 meters, instance grid will be 2x2
-            var gridExtent = (float2)maxExtent - (float2)minExtent;
+            var gridExtent = maxExtent - minExtent;
             var instanceGridSizeNotFlat = (int2)math.ceil(gridExtent / (float2) selectedInstanceSpacing);
             instanceGridSize = math.max(instanceGridSizeNotFlat, 1);
 
@@ -3907,7 +3904,7 @@ namespace Brivatia
             public half frozenAmount;
             public half freezeMeltAnimation;
             public half meltGlow;
-            public bool isFrozen => SedimentPuddle.IsNodeFrozen((float)frozenAmount);
+            public bool isFrozen => SedimentPuddle.IsNodeFrozen(frozenAmount);
         }
 
         struct SculptorInfo
@@ -3954,7 +3951,7 @@ namespace Brivatia
         [BurstCompile]
         public static bool3 AreNodesFrozen(float3 frozenAmounts)
         {
-            return (frozenAmounts > 0.0f);
+            return (frozenAmounts > kNodeFrozenThreshold);
         }
         
         public struct NodeStateChangeInfo
