@@ -468,7 +468,7 @@ namespace Brivatia {
                         sampleDelta.y += deltaDistances.y;
                     }
                     if (sampleDelta.sqrMagnitude >= voxelToLightSqrMagnitude) return -1; // Reached the xy origin of the voxel to light ray
-                    if (!IsPositionOnGrid((Vector2Int)position)) return -1;
+                    if (!IsPositionOnGrid(position)) return -1;
                     var positionIndex = SedimentWeb.GridPositionToIndex(position, gridExtents);
                     if (positionIndex < 0 || positionIndex >= webNodes.Length) return -1;
                     var testNodeStaticState = webNodeStaticStates[positionIndex];
@@ -486,19 +486,19 @@ namespace Brivatia {
                 var result                 = node;
                 var upGridPosition       = state.gridPosition + Vector2Int.up;
                 var downGridPosition     = state.gridPosition + Vector2Int.down;
-                var leftGridPosition     = state.gridPosition + Vector2Int.right;
-                var rightGridPosition    = state.gridPosition + Vector2Int.left;
+                var rightGridPosition    = state.gridPosition + Vector2Int.right;
+                var leftGridPosition     = state.gridPosition + Vector2Int.left;
                 var upIndex              = SedimentWeb.GridPositionToIndex(upGridPosition, gridExtents);
                 var downIndex            = SedimentWeb.GridPositionToIndex(downGridPosition, gridExtents);
-                var leftIndex            = SedimentWeb.GridPositionToIndex(leftGridPosition, gridExtents);
                 var rightIndex           = SedimentWeb.GridPositionToIndex(rightGridPosition, gridExtents);
-                var isEdgeX              = (state.gridPosition.x <= 0 ? 0 : 1) + (state.gridPosition.x < gridExtents.x - 1 ? 1 : 0);
-                var isEdgeY              = (state.gridPosition.y <= 0 ? 0 : 1) + (state.gridPosition.y < gridExtents.y - 1 ? 1 : 0);
-                var numDirectionsToEvalFor = isEdgeX + isEdgeY;
+                var leftIndex            = SedimentWeb.GridPositionToIndex(leftGridPosition, gridExtents);
+                var neighbourCountX      = (state.gridPosition.x <= 0 ? 0 : 1) + (state.gridPosition.x < gridExtents.x - 1 ? 1 : 0);
+                var neighbourCountY      = (state.gridPosition.y <= 0 ? 0 : 1) + (state.gridPosition.y < gridExtents.y - 1 ? 1 : 0);
+                var numDirectionsToEvalFor = neighbourCountX + neighbourCountY;
                 var upNode               = upIndex    >= 0 ? webNodes[upIndex]    : node;
                 var downNode             = downIndex  >= 0 ? webNodes[downIndex]  : node;
-                var leftNode             = leftIndex  >= 0 ? webNodes[leftIndex]  : node;
                 var rightNode            = rightIndex >= 0 ? webNodes[rightIndex] : node;
+                var leftNode             = leftIndex  >= 0 ? webNodes[leftIndex]  : node;
                 // sample regrow prevention math
                 result.freezeTimer             = max(0, node.freezeTimer - deltaTime);
                 result.regrowPreventionTimer   = max(0, node.regrowPreventionTimer - deltaTime);
@@ -507,8 +507,8 @@ namespace Brivatia {
                     var regrowNeighbourhoodAmount = 0f;
                     if (upIndex    >= 0) regrowNeighbourhoodAmount += upNode.fillAmount    * (1f - upNode.freezeTimer / timeToStayFrozen);
                     if (downIndex  >= 0) regrowNeighbourhoodAmount += downNode.fillAmount  * (1f - downNode.freezeTimer / timeToStayFrozen);
-                    if (leftIndex  >= 0) regrowNeighbourhoodAmount += leftNode.fillAmount  * (1f - leftNode.freezeTimer / timeToStayFrozen);
                     if (rightIndex >= 0) regrowNeighbourhoodAmount += rightNode.fillAmount * (1f - rightNode.freezeTimer / timeToStayFrozen);
+                    if (leftIndex  >= 0) regrowNeighbourhoodAmount += leftNode.fillAmount  * (1f - leftNode.freezeTimer / timeToStayFrozen);
                     
                     var normaliseNeigbourhood = 1f / numDirectionsToEvalFor;
                     regrowNeighbourhoodAmount *= normaliseNeigbourhood;
