@@ -263,22 +263,22 @@ namespace Brivatia {
                 Mathf.Repeat(scaledPosition.z, 1f)
             );
 
-            int A_Index = GridPositionToIndex(gridXYPosition, gridExtents);
-            if (A_Index >= 0) {
+            int AIndex = GridPositionToIndex(gridXYPosition, gridExtents);
+            if (AIndex >= 0) {
                 var BGridPosition = gridXYPosition + Vector2Int.up;
                 var CGridPosition = gridXYPosition + Vector2Int.right;
                 var DGridPosition = gridXYPosition + Vector2Int.one;
-                var AFilling      = activeNodeNativeArray[A_Index];
-                var B_Index       = GridPositionToIndex(BGridPosition, gridExtents);
+                var ANode         = activeNodeNativeArray[AIndex];
+                var BIndex        = GridPositionToIndex(BGridPosition, gridExtents);
                 var CIndex        = GridPositionToIndex(CGridPosition, gridExtents);
                 var DIndex        = GridPositionToIndex(DGridPosition, gridExtents);
-                var BFillAmount   = B_Index >= 0 ? activeNodeNativeArray[B_Index].fillAmount : AFilling.fillAmount;
-                var CFillAmount   = CIndex >= 0 ? activeNodeNativeArray[CIndex].fillAmount : AFilling.fillAmount;
-                var DFillAmount   = DIndex >= 0 ? activeNodeNativeArray[DIndex].fillAmount : AFilling.fillAmount;
+                var BFillAmount   = BIndex >= 0 ? activeNodeNativeArray[BIndex].fillAmount : ANode.fillAmount;
+                var CFillAmount   = CIndex >= 0 ? activeNodeNativeArray[CIndex].fillAmount : ANode.fillAmount;
+                var DFillAmount   = DIndex >= 0 ? activeNodeNativeArray[DIndex].fillAmount : ANode.fillAmount;
 
                 return Mathf.Lerp(
                     Mathf.Lerp(
-                           AFilling.fillAmount,
+                           ANode.fillAmount,
                            CFillAmount,
                            localFractionalPosition.x),
                     Mathf.Lerp(
